@@ -1,0 +1,19 @@
+namespace Maps.Avizo2D.Plugin.Configuration.Utils
+{
+    public static class ConfigurationHelper
+    {
+        public static Interoperability.Avizo2DInstanceVersions? ConvertToAvizo2DInstanceVersions(Interoperability.Avizo2DVersions version)
+        {
+            Interoperability.Avizo2DInstanceVersions? ret = default;
+            if (version == Interoperability.Avizo2DVersions.Avizo2D)
+            {
+                ret = Interoperability.Avizo2DInstanceVersions.APW;
+            }
+
+            return ret;
+        }
+
+        public static bool CanConvertToAvizo2DInstanceVersions(Interoperability.Avizo2DVersions version)
+            => ConvertToAvizo2DInstanceVersions(version).HasValue;
+    }
+}

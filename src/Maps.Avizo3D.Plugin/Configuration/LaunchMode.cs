@@ -1,0 +1,9 @@
+namespace Maps.Avizo2D.Plugin.Configuration
+{
+    public enum LaunchMode
+    {
+        NoLaunch,
+        WithGUI,
+        NoGUI
+    }
+}

@@ -1,0 +1,9 @@
+namespace Maps.Avizo2D.Plugin.Interoperability
+{
+    public enum InputType
+    {
+        None,
+        Single,
+        Multiple
+    }
+}
