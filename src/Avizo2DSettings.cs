@@ -3,7 +3,6 @@ using Maps.Avizo.Common.Locator;
 using Maps.Avizo2D.Plugin.Configuration.Interfaces;
 using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Settings.Interfaces;
-using Maps.Common.ExceptionHandling;
 using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;

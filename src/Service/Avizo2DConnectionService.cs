@@ -5,13 +5,14 @@ using System.Threading;
 
 using Rendario.Types;
 
+using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Interoperability.Connection;
 using Maps.Avizo2D.Plugin.Interoperability.Connection.Interfaces;
 using Maps.Avizo2D.Plugin.Protocol.Interfaces;
 using Maps.Avizo2D.Plugin.Service.Interfaces;
 using Maps.Avizo2D.Plugin.Settings.Interfaces;
 
-using static Maps.Common.TcpConnection;
+using Maps.Common.TcpConnection;
 
 namespace Maps.Avizo2D.Plugin.Service
 {
@@ -109,7 +110,7 @@ namespace Maps.Avizo2D.Plugin.Service
             CurrentState = ServiceState.Running;
 
             var commandResult = new MeasureListResult();
-            _ = protocol.GetRecipeMeasureList(cancellationToken, Connection, commandResult);
+            protocol.GetRecipeMeasureList(cancellationToken, Connection, commandResult);
 
             CurrentState = ServiceState.Idle;
 
@@ -185,7 +186,7 @@ namespace Maps.Avizo2D.Plugin.Service
             CurrentState = ServiceState.Running;
 
             var commandResult = new RecipeProcessingResult();
-            _ = protocol.ProcessTileRecipe(generateA2DFile, cancellationToken, Connection, commandResult);
+            protocol.ProcessTileRecipe(generateA2DFile, cancellationToken, Connection, commandResult);
 
             CurrentState = ServiceState.Idle;
 
@@ -197,7 +198,7 @@ namespace Maps.Avizo2D.Plugin.Service
             CurrentState = ServiceState.Running;
 
             var commandResult = new LinearUnitResult();
-            _ = protocol.GetDefaultUnit(cancellationToken, avizo2DConnection, commandResult);
+            protocol.GetDefaultUnit(cancellationToken, avizo2DConnection, commandResult);
 
             CurrentState = ServiceState.Idle;
 
@@ -209,7 +210,7 @@ namespace Maps.Avizo2D.Plugin.Service
             CurrentState = ServiceState.Running;
 
             var commandResult = new IntResult();
-            _ = protocol.GetMaxResolution(cancellationToken, avizo2DConnection, commandResult);
+            protocol.GetMaxResolution(cancellationToken, avizo2DConnection, commandResult);
 
             CurrentState = ServiceState.Idle;
 
@@ -221,7 +222,7 @@ namespace Maps.Avizo2D.Plugin.Service
             CurrentState = ServiceState.Running;
 
             var commandResult = new InputTypeResult();
-            _ = protocol.GetSupportedInput(cancellationToken, avizo2DConnection, commandResult);
+            protocol.GetSupportedInput(cancellationToken, avizo2DConnection, commandResult);
 
             CurrentState = ServiceState.Idle;
 
@@ -233,7 +234,7 @@ namespace Maps.Avizo2D.Plugin.Service
             CurrentState = ServiceState.Running;
 
             var commandResult = new VersionResult();
-            _ = protocol.GetVersion(cancellationToken, avizo2DConnection, commandResult);
+            protocol.GetVersion(cancellationToken, avizo2DConnection, commandResult);
 
             CurrentState = ServiceState.Idle;
 
@@ -245,7 +246,7 @@ namespace Maps.Avizo2D.Plugin.Service
             CurrentState = ServiceState.Running;
 
             var commandResult = new BoolResult();
-            _ = protocol.IsCombinedCSVSupported(cancellationToken, avizo2DConnection, commandResult);
+            protocol.IsCombinedCSVSupported(cancellationToken, avizo2DConnection, commandResult);
 
             CurrentState = ServiceState.Idle;
 
@@ -257,7 +258,7 @@ namespace Maps.Avizo2D.Plugin.Service
             CurrentState = ServiceState.Running;
 
             var commandResult = new BoolResult();
-            _ = protocol.IsConnectionReady(cancellationToken, avizo2DConnection, commandResult);
+            protocol.IsConnectionReady(cancellationToken, avizo2DConnection, commandResult);
 
             CurrentState = ServiceState.Idle;
 
@@ -285,7 +286,7 @@ namespace Maps.Avizo2D.Plugin.Service
 
         private void Connection_SettingsChanged(object sender, IAvizo2DInstanceSettings e)
         {
-            if (Connection.ConnectionSettings.Connectivity == Enums.Connectivity.None)
+            if (Connection.ConnectionSettings.Connectivity == ConnectionType.None)
             {
                 CurrentState = ServiceState.None;
             }

@@ -1,4 +1,4 @@
-using Fei.Types;
+using Rendario.Types;
 using System;
 using System.Collections.Generic;
 

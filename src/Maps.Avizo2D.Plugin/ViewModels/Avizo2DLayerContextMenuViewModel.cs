@@ -1,4 +1,4 @@
-using Maps.Avizo.Common.Utils;
+using Maps.Avizo2D.Plugin.Interoperability.Connection;
 using Maps.Avizo2D.Plugin.Configuration.Interfaces;
 using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Service.Interfaces;
@@ -63,12 +63,12 @@ namespace Maps.Avizo2D.Plugin.ViewModels
                     return false;
                 }
 
-                if (avizo2DConnectionService.CurrentState == AvizoInstanceState.Invalid)
+                if (avizo2DConnectionService.CurrentState == ServiceState.None)
                 {
                     return false;
                 }
 
-                if (avizo2DConnectionService.Connection.State == ConnectionState.Busy)
+                if (avizo2DConnectionService.Connection.State == ConnectionState.Running)
                 {
                     return false;
                 }
@@ -126,7 +126,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             if (layerSize > RecipeProcessingSettings?.MaxResolution)
             {
                 dialogService.ShowMessage("Image too large", "The image is too large to be processed by Amira-Avizo2D. ", 
-                                          ButtonPreset.Ok, DialogIcon.Warning);
+                                          ButtonPreset.OK, DialogIcon.Warning);
                 return;
             }
             

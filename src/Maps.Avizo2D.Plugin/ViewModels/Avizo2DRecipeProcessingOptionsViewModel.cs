@@ -8,9 +8,11 @@ using Maps.Avizo2D.Plugin.Configuration.Interfaces;
 using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Service.Helpers;
 using Maps.Avizo2D.Plugin.Service.Interfaces;
+using Maps.Common.Services;
 using Maps.Common.TcpConnection;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Interfaces.Services.DialogService;
 using Maps.Plugins.ViewModels;
 using Maps.Plugins.Views.Services.DialogFactoryService.Dialogs;
 
@@ -29,6 +31,8 @@ namespace Maps.Avizo2D.Plugin.ViewModels
         private string reloadMeasureListButtonTooltip;
         private bool isRecipeProcessingRunning;
         private bool recipeFileExists;
+        private bool visualizeAOI;
+        private IDialogService dialogService => MapsServices.GetService<IDialogService>();
 
         /// <summary>
         ///  Gets the list of Avizo2D specific background processings
@@ -52,6 +56,22 @@ namespace Maps.Avizo2D.Plugin.ViewModels
                 {
                     selectedMeasure = value;
                     OnPropertyChanged(nameof(SelectedMeasure));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets whether the areas of interest of the measure are visualized as annotation layers
+        /// </summary>
+        public bool VisualizeAOI
+        {
+            get => visualizeAOI;
+            set
+            {
+                if (visualizeAOI != value)
+                {
+                    visualizeAOI = value;
+                    OnPropertyChanged(nameof(VisualizeAOI));
                 }
             }
         }
@@ -192,7 +212,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
         /// <returns>True if the Avizo 2D instance connection is established and neither recipe processing nor measure loading is running</returns>
         private bool CanReloadMeasureList()
         {
-            if (avizo2DConnectionService.Connection.State != Common.TcpConnection.ConnectionState.ConnectedToMaps)
+            if (avizo2DConnectionService.Connection.State == Common.TcpConnection.ConnectionState.Connected)
             {
                 ReloadMeasureListButtonTooltip = Avizo2DConstants.MeasureGroupTooltip.NotAvailable;
                 return false;
@@ -260,11 +280,11 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             //Add the recipe processing to the queue for the appropriate layer
             if (selectionService.CurrentLayer is ITileLayer tileLayer)
             {
-                recipeProcessingService.QueueTilesetRecipeProcessingJobAsync(tileLayer, RecipeFilePath, SelectedMeasure);
+                recipeProcessingService.QueueTilesetRecipeProcessingJobAsync(tileLayer, RecipeFilePath, SelectedMeasure, VisualizeAOI);
             }
             else if (selectionService.CurrentLayer is IImageLayer imageLayer)
             {
-                recipeProcessingService.QueueImageRecipeProcessingJobAsync(imageLayer, RecipeFilePath, SelectedMeasure);
+                recipeProcessingService.QueueImageRecipeProcessingJobAsync(imageLayer, RecipeFilePath, SelectedMeasure, VisualizeAOI);
             }
             else
             {
@@ -277,7 +297,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
         /// </summary>
         private void RecipeProcessingService_JobStateChange(object sender, EventArgs e)
         {
-            IsRecipeProcessingRunning = Locator.FactoryLocator.Current.GetService<IRecipeProcessingService>().VerifyRecipeProcessingJobsRunning();
+            IsRecipeProcessingRunning = Avizo.Common.Locator.FactoryLocator.Current.GetService<IRecipeProcessingService>().VerifyRecipeProcessingJobsRunning();
         }
 
         /// <summary>

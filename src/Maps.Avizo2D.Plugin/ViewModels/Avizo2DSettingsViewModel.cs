@@ -1,14 +1,12 @@
 using Maps.Avizo.Common;
 using Maps.Avizo.Common.Helpers;
 using Maps.Avizo.Common.Locator;
-using Maps.Avizo.Common.Utils;
 using Maps.Avizo.Common.ViewModels;
 using Maps.Avizo2D.Plugin.Configuration.Interfaces;
 using Maps.Avizo2D.Plugin.Configuration.Utils;
 using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Interoperability.Connection;
 using Maps.Avizo2D.Plugin.Interoperability.Connection.Interfaces;
-using Maps.Avizo2D.Plugin.Models;
 using Maps.Avizo2D.Plugin.Service;
 using Maps.Avizo2D.Plugin.Service.Helpers;
 using Maps.Avizo2D.Plugin.Service.Interfaces;
@@ -412,7 +410,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
                 loading.Content.UpdateProgress(progressPercentage);
                 ICommandResult<Version> resultVersion = avizo2DConnectionService
                                                             .GetVersion(cancellationToken: currentToken,
-                                                                        connection: avizo2DConnection);
+                                                                        avizo2DConnection: avizo2DConnection);
 
                 loading.Content.Description = "Verifying Amira-Avizo2D version compatibility ...";
 
@@ -447,7 +445,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
 
                     ICommandResult<bool?> resultIsConnectionReady = avizo2DConnectionService
                                                         .IsConnectionReady(cancellationToken: currentToken,
-                                                        connection: avizo2DConnection);
+                                                        avizo2DConnection: avizo2DConnection);
 
                     if (resultIsConnectionReady.Status == CommandStatus.Success)
                     {
@@ -709,7 +707,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             var supportedFeatures = new List<KeyValuePair<string, string>>();
 
             var resultMaxResolution = avizo2DConnectionService.GetMaxResolution(cancellationToken: currentToken,
-                                                            connection: connection);
+                                                            avizo2DConnection: connection);
 
             if (resultMaxResolution.Status == CommandStatus.Success)
             {
@@ -721,7 +719,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             }
 
             ICommandResult<InputType?> resultSupportedInput = avizo2DConnectionService.GetSupportedInput(cancellationToken: currentToken,
-                                                 connection: connection);
+                                                 avizo2DConnection: connection);
 
             if (resultSupportedInput.Status == CommandStatus.Success)
             {
@@ -733,7 +731,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             }
 
             ICommandResult<bool?> resultCombinedCSVSupported = avizo2DConnectionService.IsCombinedCSVSupported(cancellationToken: currentToken,
-                                     connection: connection);
+                                     avizo2DConnection: connection);
 
             if (resultCombinedCSVSupported.Status == CommandStatus.Success && resultCombinedCSVSupported.ResultObject.HasValue)
             {
@@ -744,7 +742,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
                 return supportedFeatures;
             }
 
-            ICommandResult<Rendario.Types.LinearUnit> resultUnit = avizo2DConnectionService.GetDefaultUnit(cancellationToken: currentToken, connection: connection);
+            ICommandResult<Rendario.Types.LinearUnit> resultUnit = avizo2DConnectionService.GetDefaultUnit(cancellationToken: currentToken, avizo2DConnection: connection);
 
             if (resultUnit.Status == CommandStatus.Success)
             {

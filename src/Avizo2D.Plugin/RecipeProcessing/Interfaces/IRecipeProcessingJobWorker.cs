@@ -1,5 +1,5 @@
 using System;
-using Fei.Applications.Common;
+using Rendario.Applications.Common;
 using Maps.Avizo2D.Plugin.RecipeProcessing.Events;
 using Maps.Avizo2D.Plugin.RecipeProcessing.Jobs;
 

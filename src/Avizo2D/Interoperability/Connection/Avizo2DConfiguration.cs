@@ -50,7 +50,7 @@ namespace Maps.Avizo2D.Plugin.Interoperability.Connection
 		{
 			get
 			{
-				return ConnectionSettings.Connectivity != ConnectionType.Disabled && !string.IsNullOrEmpty(ConnectionSettings.AvizoHostSharedPath) && !string.IsNullOrEmpty(ConnectionSettings.MapsHost) && !string.IsNullOrEmpty(ConnectionSettings.MapsHostSharedPath) && !string.IsNullOrEmpty(ConnectionSettings.AvizoHost) && Directory.Exists(ConnectionSettings.MapsHostSharedPath);
+				return ConnectionSettings.Connectivity != ConnectionType.None && !string.IsNullOrEmpty(ConnectionSettings.AvizoHostSharedPath) && !string.IsNullOrEmpty(ConnectionSettings.MapsHost) && !string.IsNullOrEmpty(ConnectionSettings.MapsHostSharedPath) && !string.IsNullOrEmpty(ConnectionSettings.AvizoHost) && Directory.Exists(ConnectionSettings.MapsHostSharedPath);
 			}
 		}
 

@@ -7,10 +7,10 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.JobEngines
     using Maps.Common.PerseusBase;
     using Maps.Common.Services;
     using Maps.Avizo.Common.Helpers;
-    using Maps.Common.PerseusBase.Events;
     using Maps.Avizo2D.Plugin.Properties;
     using Maps.Plugins.Interfaces.Services;
     using Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs;
+    using MessageDialog = Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog;
     using Maps.Plugins.Interfaces.Services.DialogService;
     using Maps.Avizo2D.Plugin.Interoperability;
     using Maps.Avizo2D.Plugin.Service.Interfaces;
@@ -163,7 +163,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.JobEngines
 
                         this.CurrentActivityDescription = "Creating recipe result layer...";
                         var fullResultImagePath = RecipeProcessingHelper.GetImageResultPath(this.CurrentRecipeProcessingJob.OutputDirectory, this.CurrentRecipeProcessingJob.ImageFilePath);
-                        var layer = await this.recipeProcessingService.CreateRecipeResultLayerAsync(this.CurrentRecipeProcessingJob.LayerGuid, this.CurrentRecipeProcessingJob.RecipeFilePath, fullResultImagePath, progressTracker: this, this.cancelTokenSource.Token);
+                        var layer = await this.recipeProcessingService.CreateRecipeResultLayerAsync(this.CurrentRecipeProcessingJob.LayerGuid, this.CurrentRecipeProcessingJob.RecipeFilePath, fullResultImagePath, tracker: this, this.cancelTokenSource.Token);
 
                         //Check if job has been cancelled
                         if (this.cancelTokenSource.IsCancellationRequested)

@@ -3,10 +3,8 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.JobEngines
     using System;
     using Maps.Plugins.Services;
     using Maps.Plugins.Services.JobEngine;
-    using Maps.Defaults;
     using Maps.Common.PerseusBase;
     using Maps.Plugins.Interfaces.Services;
-    using JobStateManager = Maps.Avizo2D.Plugin.RecipeProcessing.Managers.JobStateManager;
     using Maps.Common.Services;
     using Maps.Avizo2D.Plugin.Service.Interfaces;
     using Maps.Avizo2D.Plugin.RecipeProcessing.Jobs;

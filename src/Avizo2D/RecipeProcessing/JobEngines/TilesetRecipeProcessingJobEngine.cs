@@ -10,7 +10,6 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.JobEngines
     using Maps.Common.Services;
     using Maps.Common.PerseusBase;
     using Maps.Avizo.Common;
-    using Maps.Common.PerseusBase.Events;
     using Maps.Avizo2D.Plugin.Properties;
     using Maps.Plugins.Interfaces.Services;
     using Maps.Avizo2D.Plugin.Interoperability;

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-using Fei.Types;
+using Rendario.Types;
 using Maps.Avizo.Common.Interfaces;
 using Maps.Avizo.Common;
 using Maps.Avizo.Common.Locator;
@@ -261,7 +261,7 @@ namespace Maps.Avizo2D.Plugin.Configuration
         }
 
         public bool IsConfigured =>
-            connectivity != ConnectionType.Unknown
+            connectivity != ConnectionType.None
             && !string.IsNullOrEmpty(AvizoHostSharedPath)
             && !string.IsNullOrEmpty(MapsHost)
             && !string.IsNullOrEmpty(MapsHostSharedPath)

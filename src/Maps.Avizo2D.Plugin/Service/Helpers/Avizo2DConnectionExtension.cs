@@ -1,4 +1,3 @@
-using Maps.Avizo.Common.Extensions;
 using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Settings.Interfaces;
 

@@ -30,7 +30,7 @@ namespace Maps.Avizo2D.Plugin.Service.Helpers
             }
         }
 
-        public static async void ReloadMeasureListAsync(IAvizo2DConnectionService avizo2DConnectionService)
+        public static async void ReloadMeasureListAsync(this IAvizo2DConnectionService avizo2DConnectionService)
         {
             var token = CancellationConnection.GetToken();
             if (IsLoadingMeasures)

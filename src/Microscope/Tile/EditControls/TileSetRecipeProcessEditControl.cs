@@ -33,7 +33,7 @@ namespace Maps.Avizo2D.Plugin.EditControls
 
         public bool CanServe(ITileLayer layer)
         {
-            return ((a2DConnectionService.CurrentState != State.Disconnected) &&
+            return ((a2DConnectionService.CurrentState != Interoperability.Connection.ServiceState.None) &&
                     MicroscopeDependencies.PluginIds.Contains(layer.PluginGuid));
         }
     }

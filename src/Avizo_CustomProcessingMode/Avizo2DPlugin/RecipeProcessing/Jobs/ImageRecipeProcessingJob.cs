@@ -12,7 +12,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.Jobs
 {
     [KnownType(typeof(JobBase))]
     [DataContract(IsReference = true)]
-    public sealed class ImageRecipeProcessingJob : JobBase, IImageRecipeProcessingJob
+    public sealed class ImageRecipeProcessingJob : JobBase, IImageRecipeProcessingJob, ILayerRecipeProcessingJob
     {
         /// <summary>
         /// Gets the AvizoConnectionService.
@@ -170,7 +170,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.Jobs
         {
             switch (currentState)
             {
-                case ServiceState.ConnectivityDisabled:
+                case ServiceState.None:
                     this.CanBeStarted = false;
                     this.ErrorMessage = Avizo2DConstants.ConnectivityDisabledMessage;
                     return;

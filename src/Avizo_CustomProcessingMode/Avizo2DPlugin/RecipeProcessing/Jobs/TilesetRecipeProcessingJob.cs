@@ -145,7 +145,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.Jobs
         {
             switch (currentState)
             {
-                case ServiceState.ConnectivityDisabled:
+                case ServiceState.None:
                     this.CanBeStarted = false;
                     this.ErrorMessage = Avizo2DConstants.ConnectivityDisabledMessage;
                     return;

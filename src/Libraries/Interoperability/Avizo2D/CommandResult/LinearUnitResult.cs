@@ -1,4 +1,4 @@
-using Fei.Types;
+using Rendario.Types;
 
 namespace Maps.Avizo2D.Plugin.Interoperability.Connection
 {

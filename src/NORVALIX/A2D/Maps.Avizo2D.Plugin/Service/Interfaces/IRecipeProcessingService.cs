@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Fei.Types;
+using Rendario.Types;
 using Maps.Avizo2D.Plugin.RecipeProcessing.Interfaces;
 using Maps.Avizo2D.Plugin.RecipeProcessing.Jobs;
 using Maps.Plugins.Interfaces;
