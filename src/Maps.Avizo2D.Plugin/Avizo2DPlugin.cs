@@ -170,6 +170,12 @@ namespace Maps.Avizo2D.Plugin
 
             if (initializeUI)
             {
+                InitializeUI(serviceFactory, avizo2DConfiguration, recipeProcessingCache);
+            }
+        }
+
+        private void InitializeUI(IServiceLocator serviceFactory, IAvizo2DConfiguration avizo2DConfiguration, TileLayerDataCache<Avizo2DLayerParameters> recipeProcessingCache)
+        {
                 var viewLookupService = serviceFactory.GetService<IViewLookupService>();
                 viewLookupService.RegisterView<Avizo2DRecipeProcessingOptionsViewModel>
                     (() => new Avizo2DRecipeProcessingOptionsView());
@@ -195,7 +201,6 @@ namespace Maps.Avizo2D.Plugin
                 }, PluginGuid, avizo2DConnectionService));
 
                 uiPopulationService.AddControl(new SettingsTabControlPlugin(avizo2DSettingsView, PluginGuid, "SettingsTab.AmiraAvizo2D", settingsViewModel));
-            }
         }
 
         /// <summary>
