@@ -21,11 +21,8 @@ namespace Maps.Avizo2D.Plugin.Tests
         public void StartOverStoredSettingsLearnsFromAvizo2DAndRegistersItsParts()
         {
             using (var bench = new TestBench())
-            using (var plugin = new Avizo2DPlugin())
             {
-                bench.Host.Configuration.StoreSettings(PluginGuidHolder.Guid, bench.Settings);
-
-                plugin.Initialize(bench.Host, bench.Configuration, initializeUI: false);
+                var plugin = bench.StartPlugin();
 
                 Assert.True(plugin.Active);
                 var service = FactoryLocator.Current.GetService<IAvizo2DConnectionService>();
@@ -44,9 +41,8 @@ namespace Maps.Avizo2D.Plugin.Tests
         public void StartWithNothingStoredStoresDefaults()
         {
             using (var bench = new TestBench())
-            using (var plugin = new Avizo2DPlugin())
             {
-                plugin.Initialize(bench.Host, bench.Configuration, initializeUI: false);
+                bench.StartPlugin(storeSettings: false);
 
                 var stored = bench.Host.Configuration.GetSettings<Avizo2DConnectionSettings>(PluginGuidHolder.Guid);
                 Assert.Equal(bench.Configuration.DefaultAvizo2DPort, stored.AvizoPort);
@@ -59,7 +55,6 @@ namespace Maps.Avizo2D.Plugin.Tests
         public void StartOverSettingsOfMaps317KeepsThemAndStoresChanges()
         {
             using (var bench = new TestBench())
-            using (var plugin = new Avizo2DPlugin())
             {
                 var old = new Avizo2DSettings_3_17(bench.Avizo2D.Port, 5101, Avizo2DInstanceVersions.APW)
                 {
@@ -71,7 +66,7 @@ namespace Maps.Avizo2D.Plugin.Tests
                     new DataContractSerializer(typeof(Avizo2DConnectionSettings_3_17)).WriteObject(stream, new Avizo2DConnectionSettings_3_17(old) { TimeOut = 7 });
                 }
 
-                plugin.Initialize(bench.Host, bench.Configuration, initializeUI: false);
+                bench.StartPlugin(storeSettings: false);
 
                 var connection = FactoryLocator.Current.GetService<IAvizo2DConnectionService>().Connection;
                 var settings = connection.ConnectionSettings;
@@ -88,11 +83,10 @@ namespace Maps.Avizo2D.Plugin.Tests
         public void DisabledConfigurationLeavesThePluginInactive()
         {
             using (var bench = new TestBench())
-            using (var plugin = new Avizo2DPlugin())
             {
                 bench.Configuration.IsEnabled = false;
 
-                plugin.Initialize(bench.Host, bench.Configuration, initializeUI: false);
+                var plugin = bench.StartPlugin(storeSettings: false);
 
                 Assert.False(plugin.Active);
                 Assert.Empty(bench.Host.Configuration.Registered);
@@ -104,10 +98,8 @@ namespace Maps.Avizo2D.Plugin.Tests
         public void JobManagerReattachesTheConnectionServiceToARestoredJob()
         {
             using (var bench = new TestBench())
-            using (var plugin = new Avizo2DPlugin())
             {
-                bench.Host.Configuration.StoreSettings(PluginGuidHolder.Guid, bench.Settings);
-                plugin.Initialize(bench.Host, bench.Configuration, initializeUI: false);
+                var plugin = bench.StartPlugin();
                 var service = FactoryLocator.Current.GetService<IAvizo2DConnectionService>();
                 var job = new TilesetRecipeProcessingJob(service, bench.WriteRecipe(), "None", false, Guid.NewGuid(), 1, Avizo2DConstants.SingleInputFeatureOptions);
                 var serializer = new DataContractSerializer(typeof(TilesetRecipeProcessingJob));

@@ -7,6 +7,7 @@ using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Interoperability.Connection;
 using Maps.Avizo2D.Plugin.Protocol;
 using Maps.Avizo2D.Plugin.Service;
+using Maps.Avizo2D.Plugin.Service.Interfaces;
 using Maps.Avizo2D.Plugin.Settings;
 using Maps.Common.TcpConnection.Factories;
 using Maps.Common.TcpConnection.Interfaces;
@@ -40,6 +41,7 @@ namespace Maps.Avizo2D.Plugin.Tests
             FactoryLocator.Current.RegisterService<IAvizo2DConfiguration>(() => Configuration);
             FactoryLocator.Current.RegisterService<ITcpConnectionFactory>(() => new TcpConnectionFactory());
             Avizo2D = new Avizo2DServer(options ?? new Avizo2DOptions());
+            Configuration.DefaultAvizo2DPort = Avizo2D.Port;
             Settings = new Avizo2DConnectionSettings(Avizo2D.Port, 5101)
             {
                 AvizoHost = "localhost",
@@ -61,6 +63,22 @@ namespace Maps.Avizo2D.Plugin.Tests
         public Avizo2DConnectionSettings Settings { get; }
         public Avizo2DConnection Connection { get; }
         public Avizo2DConnectionService Service { get; }
+        public Avizo2DPlugin Plugin { get; private set; }
+        public IAvizo2DConnectionService PluginService => FactoryLocator.Current.GetService<IAvizo2DConnectionService>();
+        public IRecipeProcessingService RecipeService => FactoryLocator.Current.GetService<IRecipeProcessingService>();
+
+        /// <summary>Starts the plug-in headless, as MAPS does, over the settings of this bench (stored first unless told not to).</summary>
+        public Avizo2DPlugin StartPlugin(bool storeSettings = true)
+        {
+            if (storeSettings)
+            {
+                Host.Configuration.StoreSettings(PluginGuidHolder.Guid, Settings);
+            }
+
+            Plugin = new Avizo2DPlugin();
+            Plugin.Initialize(Host, Configuration, initializeUI: false);
+            return Plugin;
+        }
 
         /// <summary>Writes an 8-bit grayscale TIFF into the shared folder: dark, with bright squares at the given places.</summary>
         public string WriteImage(string name, int width, int height, params (int X, int Y, int Size)[] squares)
@@ -92,6 +110,7 @@ namespace Maps.Avizo2D.Plugin.Tests
 
         public void Dispose()
         {
+            Plugin?.Dispose();
             Connection.Dispose();
             Avizo2D.Dispose();
             folder.Dispose();
