@@ -120,7 +120,7 @@ namespace Maps.Sdk.StandIn.Host
 
     public class LayersManagerService : ILayersManagerService
     {
-        private readonly ConcurrentDictionary<Guid, (ILayer Layer, ILayer Parent)> layers = new ConcurrentDictionary<Guid, (ILayer, ILayer)>();
+        private readonly List<(ILayer Layer, ILayer Parent)> layers = new List<(ILayer, ILayer)>();
         private readonly Func<string> projectFolder;
 
         public LayersManagerService(Func<string> projectFolder)
@@ -132,19 +132,24 @@ namespace Maps.Sdk.StandIn.Host
 
         public T Add<T>(T layer, ILayer parent = null) where T : ILayer
         {
-            layers[layer.Guid] = (layer, parent);
+            lock (layers)
+            {
+                layers.Add((layer, parent));
+            }
+
             return layer;
         }
 
         public void Reset(ITileLayer layer) => TileLayerReset?.Invoke(this, new TileLayerEventArgs(layer));
 
-        public ILayer FindLayer(Guid layerGuid) => layers.TryGetValue(layerGuid, out var entry) ? entry.Layer : null;
+        public ILayer FindLayer(Guid layerGuid) => Find(layerGuid).Layer;
 
-        public ILayer FindParent(Guid layerGuid) => layers.TryGetValue(layerGuid, out var entry) ? entry.Parent : null;
+        public ILayer FindParent(Guid layerGuid) => Find(layerGuid).Parent;
 
-        public IEnumerable<ILayer> GetAllLayers() => layers.Values.Select(v => v.Layer).ToList();
+        public IEnumerable<ILayer> GetAllLayers() => Where(_ => true);
 
-        public IEnumerable<ILayer> GetChildren(ILayer parent) => layers.Values.Where(v => v.Parent == parent).Select(v => v.Layer).ToList();
+        /// <summary>The layers under a parent, in the order they were added.</summary>
+        public IEnumerable<ILayer> GetChildren(ILayer parent) => Where(entry => entry.Parent == parent);
 
         public string GetTilesLocation(ITileLayer layer)
         {
@@ -171,6 +176,22 @@ namespace Maps.Sdk.StandIn.Host
 
         public IAnnotationLayer CreateAnnotationLayer(string displayName, ILayer parent, Guid pluginGuid, IList<Rendario.Types.Point> outline) =>
             Add(new AnnotationLayer(displayName, pluginGuid, outline), parent);
+
+        private (ILayer Layer, ILayer Parent) Find(Guid layerGuid)
+        {
+            lock (layers)
+            {
+                return layers.FirstOrDefault(entry => entry.Layer.Guid == layerGuid);
+            }
+        }
+
+        private IEnumerable<ILayer> Where(Func<(ILayer Layer, ILayer Parent), bool> predicate)
+        {
+            lock (layers)
+            {
+                return layers.Where(predicate).Select(entry => entry.Layer).ToList();
+            }
+        }
     }
 
     public class TileLayerCreationService : ITileLayerCreationService
