@@ -24,6 +24,8 @@ namespace Avizo2DStandIn
         public string Unit { get; set; } = "um";
         /// <summary>The measure groups; none makes getMeasureGroups fail.</summary>
         public IList<string> MeasureGroups { get; set; } = new List<string> { "Basic Analysis", "Standard Shape Analysis" };
+        /// <summary>How long a recipe takes to run.</summary>
+        public TimeSpan RecipeDuration { get; set; }
     }
 
     public sealed class Avizo2DServer : IDisposable
@@ -88,6 +90,7 @@ namespace Avizo2DStandIn
                 {
                     var script = Unescape(loadMatch.Groups[1].Value);
                     var run = new RecipeScript(script);
+                    Thread.Sleep(options.RecipeDuration);
                     run.Run();
                     answer = "OK " + script;
                     Send(answer, run.ReplyHost, run.ReplyPort);

@@ -1,6 +1,7 @@
 // Entry point of the Amira-Avizo2D stand-in (a plain stand-in for the Amira-Avizo2D application).
 // Usage: Avizo2DStandIn.exe --port N [--version 2022.1] [--max-resolution 8192] [--input Single|Multiple]
-//        [--combined-csv true|false] [--unit um] [--measure-groups "Basic Analysis;Standard Shape Analysis"]
+//        [--combined-csv true|false] [--unit um] [--recipe-seconds 0]
+//        [--measure-groups "Basic Analysis;Standard Shape Analysis"]
 using System;
 using System.Linq;
 using System.Threading;
@@ -23,6 +24,7 @@ namespace Avizo2DStandIn
                     case "--input": options.InputType = value; break;
                     case "--combined-csv": options.CombinedCsv = bool.Parse(value); break;
                     case "--unit": options.Unit = value; break;
+                    case "--recipe-seconds": options.RecipeDuration = TimeSpan.FromSeconds(double.Parse(value)); break;
                     case "--measure-groups": options.MeasureGroups = value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList(); break;
                     default:
                         Console.Error.WriteLine($"Unknown option {args[i]}");

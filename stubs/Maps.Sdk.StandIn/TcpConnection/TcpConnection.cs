@@ -129,19 +129,16 @@ namespace Maps.Common.TcpConnection.Factories
             try
             {
                 var accept = listener.AcceptTcpClientAsync();
-                using (var linked = CancellationTokenSource.CreateLinkedTokenSource(token, cancellationToken))
+                try
                 {
-                    try
-                    {
-                        if (!accept.Wait((int)Math.Min(int.MaxValue, receiveTimeout.TotalMilliseconds), linked.Token))
-                        {
-                            return false;
-                        }
-                    }
-                    catch (OperationCanceledException)
+                    if (!accept.Wait((int)Math.Min(int.MaxValue, receiveTimeout.TotalMilliseconds), token))
                     {
                         return false;
                     }
+                }
+                catch (OperationCanceledException)
+                {
+                    return false;
                 }
 
                 using (var client = accept.Result)

@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Avizo2DStandIn;
+using Maps.Avizo.Common;
+using Maps.Avizo2D.Plugin.Configuration;
+using Maps.Avizo2D.Plugin.Interoperability;
+using Maps.Avizo2D.Plugin.RecipeProcessing;
+using Maps.Avizo2D.Plugin.RecipeProcessing.Events;
+using Maps.Avizo2D.Plugin.RecipeProcessing.Interfaces;
+using Maps.Avizo2D.Plugin.RecipeProcessing.JobEngines;
+using Maps.Avizo2D.Plugin.RecipeProcessing.Jobs;
+using Maps.Avizo2D.Plugin.RecipeProcessing.Measures;
+using Maps.Avizo2D.Plugin.Service;
+using Maps.Avizo2D.Plugin.ViewModels;
+using Maps.Common.PerseusBase;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Services.Layers.DataCache;
+using Maps.Sdk.StandIn.Host;
+using Rendario.Types;
+using Xunit;
+
+namespace Maps.Avizo2D.Plugin.Tests
+{
+    /// <summary>Recipe processing of tile sets: the tile worker, the tile-set engine, acquisition-time processing and the edit panel.</summary>
+    public class TileSetRecipeProcessingTests
+    {
+        private static readonly Guid microscope = Microscope.MicroscopeDependencies.PluginIds[0];
+
+        private static TileRecipeProcessingJob TileJob(TestBench bench, Guid resultLayer, int row, string image) =>
+            new TileRecipeProcessingJob(image, bench.WriteRecipe(), "None", false, Path.Combine(bench.SharedFolder, "tiles"), resultLayer, false, 1,
+                                        row, 0, 0, 0, LinearUnit.Micrometers, Avizo2DConstants.SingleInputFeatureOptions, CancellationToken.None);
+
+        [Fact]
+        public void WorkerProcessesATileAndImportsItsResult()
+        {
+            using (var bench = new TestBench())
+            {
+                bench.StartPlugin();
+                var worker = new TileRecipeProcessingJobWorker(bench.PluginService);
+                var results = new List<string>();
+                var processed = new ManualResetEventSlim();
+                worker.RecipeResultReceived += (s, e) => results.Add(e.ResultPath);
+                worker.TileRecipeProcessed += (s, e) => processed.Set();
+                var layer = Guid.NewGuid();
+
+                worker.EnqueueJobs(new[] { TileJob(bench, layer, 0, bench.WriteImage("in/tile.tif", 8, 8, (1, 1, 2))) });
+
+                Assert.True(processed.Wait(TimeSpan.FromSeconds(20)));
+                var result = Path.Combine(bench.SharedFolder, "tiles", "tile.tif.img1.tif");
+                Assert.Equal(new[] { result }, results);
+                Assert.Equal(new[] { "started 0,0", $"acquired 0,0,0 {result}", "finished 0,0" }, bench.Host.ImageData.TileEvents);
+                Assert.True(bench.Host.ImageData.HasTileImage(layer, 0, 0, 0, 0, 0));
+                worker.Dispose();
+            }
+        }
+
+        [Fact]
+        public void WorkerWarnsWhenAvizo2DWritesNoResult()
+        {
+            using (var bench = new TestBench())
+            {
+                bench.StartPlugin();
+                using (var worker = new TileRecipeProcessingJobWorker(bench.PluginService))
+                {
+                    var warnings = new List<RecipeProcessingJobWarningEventArgs>();
+                    var processed = new ManualResetEventSlim();
+                    worker.Warning += (s, e) => warnings.Add(e);
+                    worker.TileRecipeProcessed += (s, e) => processed.Set();
+                    var notAnImage = Path.Combine(bench.SharedFolder, "tile.tif");
+                    File.WriteAllText(notAnImage, "not an image");
+
+                    worker.EnqueueJobs(new[] { TileJob(bench, Guid.NewGuid(), 0, notAnImage) });
+
+                    Assert.True(processed.Wait(TimeSpan.FromSeconds(20)));
+                    Assert.Equal(RecipeProcessingStatusType.NoResultImage, warnings.Single().Type);
+                    Assert.DoesNotContain(bench.Host.ImageData.TileEvents, e => e.StartsWith("acquired"));
+                }
+            }
+        }
+
+        [Fact]
+        public void DequeueJobsRemovesOnlyTheJobsOfOneLayer()
+        {
+            using (var bench = new TestBench(new Avizo2DOptions { RecipeDuration = TimeSpan.FromSeconds(1) }))
+            {
+                bench.StartPlugin();
+                using (var worker = new TileRecipeProcessingJobWorker(bench.PluginService))
+                {
+                    var processed = new CountdownEvent(2);
+                    worker.TileRecipeProcessed += (s, e) => processed.Signal();
+                    Guid layerA = Guid.NewGuid(), layerB = Guid.NewGuid();
+                    var image = bench.WriteImage("in/tile.tif", 4, 4);
+                    worker.EnqueueJobs(new[] { TileJob(bench, layerA, 0, image), TileJob(bench, layerB, 1, image), TileJob(bench, layerA, 2, image) });
+                    Assert.True(SpinWait.SpinUntil(() => bench.Host.ImageData.TileEvents.Contains("started 0,0"), TimeSpan.FromSeconds(10)));
+
+                    worker.DequeueJobs(layerA);
+
+                    Assert.Contains("finished 0,0", bench.Host.ImageData.TileEvents);
+                    Assert.True(processed.Wait(TimeSpan.FromSeconds(20)));
+                    Assert.Contains("finished 1,0", bench.Host.ImageData.TileEvents);
+                    Assert.False(worker.IsBusy());
+                    Assert.DoesNotContain("started 2,0", bench.Host.ImageData.TileEvents);
+                }
+            }
+        }
+
+        [Fact]
+        public void TileSetEngineRefusesWhatItCannotProcess()
+        {
+            using (var bench = new TestBench())
+            {
+                bench.StartPlugin();
+                var engine = new TilesetRecipeProcessingJobEngine(bench.PluginService, bench.RecipeService);
+                var errors = new List<string>();
+                engine.Error += (s, e) => { lock (errors) errors.Add(e.GetException().InnerException.Message); };
+                var image = bench.Host.Layers.Add(new ImageLayer("Image", 10, 10, 1e-6, "Grey"));
+                var tiles = bench.Host.Layers.Add(new TileLayer("Tiles", microscope, 1, 1, 10, 10, 1e-6, "Grey"));
+
+                engine.Start(new TilesetRecipeProcessingJob(bench.PluginService, bench.WriteRecipe(), "None", false, image.Guid, 1, Avizo2DFeatureOptions.RecipeProcessingPostAcq_SingleInput));
+                Assert.True(SpinWait.SpinUntil(() => errors.Count == 1, TimeSpan.FromSeconds(10)));
+                engine.Start(new TilesetRecipeProcessingJob(bench.PluginService, bench.WriteRecipe(), "None", false, tiles.Guid, 1, Avizo2DFeatureOptions.RecipeProcessingPostAcq_MultiInput));
+                Assert.True(SpinWait.SpinUntil(() => errors.Count == 2, TimeSpan.FromSeconds(10)));
+
+                Assert.Equal(new[] { "Input layer is not a tile layer.", "Recipe processing functionality is not available for current connection." }, errors);
+                Assert.Equal(JobState.Stopped, engine.State);
+            }
+        }
+
+        [Fact]
+        public void ResultLayerIsLockedUntilUnlockedAndItsWaitEnds()
+        {
+            using (var bench = new TestBench())
+            {
+                bench.StartPlugin();
+                var service = (RecipeProcessingService)bench.RecipeService;
+                Guid processed = Guid.NewGuid(), acquired = Guid.NewGuid();
+
+                var unsubscribe = service.SubscribeToRecipeProcessingProgress(processed, CancellationToken.None, null);
+                var waiting = service.WaitRecipeProcessingEndingAsync(processed, CancellationToken.None);
+                Assert.True(bench.Host.LayerLocks[processed].IsLocked);
+                Assert.False(waiting.Wait(200));
+
+                service.UnlockRecipeLayer(processed);
+                Assert.True(waiting.Wait(TimeSpan.FromSeconds(5)));
+                Assert.False(bench.Host.LayerLocks[processed].IsLocked);
+                unsubscribe();
+
+                service.LockRecipeLayer(acquired, false);
+                service.UnlockRecipeLayer(acquired);
+                Assert.True(bench.Host.LayerLocks[acquired].IsLocked);
+            }
+        }
+
+        [Fact]
+        public void AcquisitionQueuesAJobPerAcquiredTileOfALayerWithARecipe()
+        {
+            using (var bench = new TestBench())
+            {
+                bench.StartPlugin();
+                var worker = new RecordingWorker();
+                var cache = new TileLayerDataCache<Avizo2DLayerParameters>(PluginGuidHolder.Guid, bench.Host);
+                var service = new RecipeProcessingService(cache, worker, u => new BaseAvizoLayersCreator(bench.Host.Layers, new MeasureAnnotationManager(), u), bench.PluginService);
+                var withRecipe = bench.Host.Layers.Add(new TileLayer("With recipe", microscope, 2, 2, 10, 10, 1e-6, "Grey"));
+                var without = bench.Host.Layers.Add(new TileLayer("Without", microscope, 2, 2, 10, 10, 1e-6, "Grey"));
+                var result = bench.Host.Layers.Add(new TileLayer("Result", Avizo2DConstants.ResultLayerPluginGuid, 2, 2, 10, 10, 1e-6));
+                var parameters = cache.GetOrCreateParameters(withRecipe);
+                parameters.RecipeFilePath = bench.WriteRecipe();
+                parameters.SelectedMeasure = "Standard Shape Analysis";
+                parameters.ResultLayerGuid = result.Guid;
+
+                bench.Host.AcquisitionJobs.Start(new AcquisitionJob(without.Guid));
+                bench.Host.ImageData.RaiseTileAcquired(without.Guid, 0, 0, 0, "without.tif");
+                bench.Host.AcquisitionJobs.Complete();
+                Assert.Empty(worker.Queued);
+
+                bench.Host.AcquisitionJobs.Start(new AcquisitionJob(withRecipe.Guid));
+                bench.Host.ImageData.RaiseTileAcquired(withRecipe.Guid, 0, 1, 0, "tile01.tif");
+                bench.Host.ImageData.RaiseTileAcquired(without.Guid, 1, 1, 0, "other.tif");
+                bench.Host.ImageData.RaiseTileAcquired(withRecipe.Guid, 1, 0, 0, "tile10.tif");
+
+                Assert.Equal(new[] { ("tile01.tif", 0, 1), ("tile10.tif", 1, 0) }, worker.Queued.Select(j => (j.ImageFilePath, j.Row, j.Column)));
+                Assert.All(worker.Queued, j => Assert.Equal((result.Guid, "Standard Shape Analysis", 1.0), (j.LayerGuid, j.MeasureName, j.PixelSize)));
+                Assert.Equal("Grey", result.ChannelDefinitions.Single().DisplayName);
+                Assert.True(bench.Host.LayerLocks[result.Guid].IsLocked);
+            }
+        }
+
+        [Fact]
+        public void WorkerErrorStopsThatLayersQueueAndTellsTheUser()
+        {
+            using (var bench = new TestBench())
+            {
+                bench.StartPlugin();
+                var worker = new RecordingWorker();
+                var service = new RecipeProcessingService(new TileLayerDataCache<Avizo2DLayerParameters>(PluginGuidHolder.Guid, bench.Host), worker, null, bench.PluginService);
+                var result = bench.Host.Layers.Add(new TileLayer("Result", Avizo2DConstants.ResultLayerPluginGuid, 1, 1, 10, 10, 1e-6));
+                var job = TileJob(bench, result.Guid, 0, "tile.tif");
+                service.LockRecipeLayer(job.LayerGuid, true);
+
+                worker.RaiseError(new RecipeProcessingJobErrorEventArgs(job, RecipeProcessingStatusType.CommunicationFail, new Exception("Avizo2D is gone.")));
+
+                Assert.Equal(new Guid?[] { job.LayerGuid }, worker.Dequeued);
+                Assert.False(bench.Host.LayerLocks[job.LayerGuid].IsLocked);
+                Assert.Equal("Error during recipe processing with Amira-Avizo2D: Avizo2D is gone.", bench.Host.Dialogs.Messages.Single());
+            }
+        }
+
+        [Fact]
+        public void EditPanelRulesOnRecipeAndResolution()
+        {
+            using (var bench = new TestBench(new Avizo2DOptions { MaxResolution = 150 }))
+            {
+                bench.StartPlugin();
+                var tiles = bench.Host.Layers.Add(new TileLayer("Tiles", microscope, 2, 2, 100, 100, 1e-6, "Grey"));
+                bench.Host.Selection.CurrentLayer = tiles;
+                var panel = new TileSetRecipeProcessControlViewModel(bench.Configuration, new TileLayerDataCache<Avizo2DLayerParameters>(PluginGuidHolder.Guid, bench.Host), bench.PluginService);
+
+                panel.RecipeFilePath = Path.Combine(bench.SharedFolder, "missing.hxisp");
+                Assert.Equal("The specified file does not exist.", panel[nameof(panel.RecipeFilePath)]);
+                panel.RecipeFilePath = bench.WriteRecipe("recipe.txt");
+                Assert.Equal("The specified path must be a HXISP file.", panel[nameof(panel.RecipeFilePath)]);
+                panel.RecipeFilePath = Path.Combine(bench.FolderPath, "recipe.hxisp");
+                File.WriteAllText(panel.RecipeFilePath, "recipe");
+                Assert.Equal("The specified path must be defined from shared folder. See Amira-Avizo2D settings.", panel[nameof(panel.RecipeFilePath)]);
+                panel.RecipeFilePath = bench.WriteRecipe();
+                Assert.Null(panel[nameof(panel.RecipeFilePath)]);
+
+                Assert.False(panel.ResolutionOk);
+                Assert.Equal("Tile set with resolution over 22500 pixels cannot be processed by Amira-Avizo2D.", panel[nameof(panel.ResolutionOk)]);
+                bench.PluginService.Connection.InstanceSettings.MaxResolution = 40000;
+                Assert.True(panel.ResolutionOk);
+            }
+        }
+
+        private sealed class AcquisitionJob : ITileLayerJob, IAcquisitionJob
+        {
+            public AcquisitionJob(Guid tileLayerGuid)
+            {
+                TileLayerGuid = tileLayerGuid;
+            }
+
+            public Guid TileLayerGuid { get; }
+            public string DisplayName { get; set; }
+            public Guid PluginGuid => Guid.Empty;
+            public JobState JobState { get; set; }
+            public double Progress { get; set; }
+            public bool CanBeStarted => true;
+            public string ErrorMessage => null;
+        }
+
+        /// <summary>A tile worker that only records the jobs queued and dequeued.</summary>
+        private sealed class RecordingWorker : IRecipeProcessingJobWorker
+        {
+            public List<TileRecipeProcessingJob> Queued { get; } = new List<TileRecipeProcessingJob>();
+            public List<Guid?> Dequeued { get; } = new List<Guid?>();
+
+            public event EventHandler<RecipeProcessingJobErrorEventArgs> Error;
+            public event EventHandler StateChanged { add { } remove { } }
+            public event EventHandler<RecipeProcessingJobWarningEventArgs> Warning { add { } remove { } }
+            public event EventHandler<ImageRecipeResultEventArgs<TileRecipeProcessingJob>> RecipeResultReceived { add { } remove { } }
+            public event EventHandler<TileRecipeProcessedEventArgs> TileRecipeProcessed { add { } remove { } }
+
+            public void RaiseError(RecipeProcessingJobErrorEventArgs e) => Error?.Invoke(this, e);
+
+            public void EnqueueJobs(IEnumerable<TileRecipeProcessingJob> jobs) => Queued.AddRange(jobs);
+            public void DequeueJobs(IEnumerable<TileRecipeProcessingJob> jobs) => Queued.RemoveAll(jobs.Contains);
+            public void DequeueJobs(Guid? recipeLayerGuid = null) => Dequeued.Add(recipeLayerGuid);
+            public void EnumerateJobs(Action<TileRecipeProcessingJob> action) => Queued.ToList().ForEach(action);
+            public bool IsBusy() => Queued.Count > 0;
+            public void Stop() => Queued.Clear();
+            public void Dispose() => Stop();
+        }
+    }
+}
