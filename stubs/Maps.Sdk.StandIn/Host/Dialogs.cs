@@ -85,8 +85,6 @@ namespace Maps.Sdk.StandIn.Host
 
     public class ProgressDialog : IProgressDialogViewModel<IProgressContentViewModel>, IProgressContentViewModel
     {
-        private readonly CancellationTokenSource cancellation = new CancellationTokenSource();
-
         public ProgressDialog(string title, string description)
         {
             Title = title;
@@ -98,17 +96,17 @@ namespace Maps.Sdk.StandIn.Host
         public int Percentage { get; private set; }
         public IProgressContentViewModel Content => this;
         public bool CancelOnClose { get; set; }
-        public CancellationToken CancellationToken => cancellation.Token;
-        public bool IsOpen { get; private set; }
+        public CancellationToken CancellationToken => CancellationToken.None;
 
-        public void ShowDialog() => IsOpen = true;
+        public void ShowDialog()
+        {
+        }
 
         public void UpdateProgress(int percentage) => Percentage = percentage;
 
-        /// <summary>What the user's Cancel button does.</summary>
-        public void Cancel() => cancellation.Cancel();
-
-        public void Dispose() => IsOpen = false;
+        public void Dispose()
+        {
+        }
     }
 
     public class CustomDialog : IDialogViewModel

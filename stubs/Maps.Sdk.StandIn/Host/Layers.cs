@@ -138,13 +138,6 @@ namespace Maps.Sdk.StandIn.Host
         public Guid RegistrationOverrideLayer { get; set; }
         public StagePosition StagePosition { get; set; }
 
-        public void SetAcquired(int row, int column)
-        {
-            ((Tile)Tiles[column, row]).Acquired = true;
-            OnPropertyChanged(nameof(HasAcquiredTiles));
-            OnPropertyChanged(nameof(AllTilesAreAcquired));
-        }
-
         public void GetScanResolution(out int width, out int height)
         {
             width = Columns * TilePixelWidth;

@@ -28,15 +28,10 @@ namespace Maps.Sdk.StandIn.Host
     {
         public bool IsOfflineViewer { get; set; }
         public IProject CurrentProject { get; set; }
-        public event EventHandler CurrentProjectChanging;
-        public event EventHandler CurrentProjectChanged;
 
-        public void ChangeProject(IProject project)
-        {
-            CurrentProjectChanging?.Invoke(this, EventArgs.Empty);
-            CurrentProject = project;
-            CurrentProjectChanged?.Invoke(this, EventArgs.Empty);
-        }
+        // the project stays open as long as the host runs
+        public event EventHandler CurrentProjectChanging { add { } remove { } }
+        public event EventHandler CurrentProjectChanged { add { } remove { } }
     }
 
     /// <summary>Stores each plug-in's settings in its own file, with the DataContractSerializer.</summary>
@@ -128,7 +123,8 @@ namespace Maps.Sdk.StandIn.Host
             this.projectFolder = projectFolder;
         }
 
-        public event EventHandler<TileLayerEventArgs> TileLayerReset;
+        // no tile layer is reset in this host
+        public event EventHandler<TileLayerEventArgs> TileLayerReset { add { } remove { } }
 
         public T Add<T>(T layer, ILayer parent = null) where T : ILayer
         {
@@ -139,8 +135,6 @@ namespace Maps.Sdk.StandIn.Host
 
             return layer;
         }
-
-        public void Reset(ITileLayer layer) => TileLayerReset?.Invoke(this, new TileLayerEventArgs(layer));
 
         public ILayer FindLayer(Guid layerGuid) => Find(layerGuid).Layer;
 
@@ -282,7 +276,8 @@ namespace Maps.Sdk.StandIn.Host
         public IJob CurrentJob { get; set; }
         public event EventHandler<JobEventArgs> JobStarted;
         public event EventHandler<JobEventArgs> JobCompleted;
-        public event EventHandler<JobEventArgs> JobStopped;
+        // acquisitions here end by completing
+        public event EventHandler<JobEventArgs> JobStopped { add { } remove { } }
 
         public void Start(IJob job)
         {
@@ -295,12 +290,6 @@ namespace Maps.Sdk.StandIn.Host
         {
             State = JobState.Stopped;
             JobCompleted?.Invoke(this, new JobEventArgs(CurrentJob));
-        }
-
-        public void Stop()
-        {
-            State = JobState.Stopped;
-            JobStopped?.Invoke(this, new JobEventArgs(CurrentJob));
         }
     }
 

@@ -285,7 +285,6 @@ namespace Maps.Plugins.ViewModels.Validation.Base
 
         public string Error => string.Join(Environment.NewLine, Rules.Properties.SelectMany(Rules.Validate));
 
-        public bool HasErrors => !string.IsNullOrEmpty(Error);
     }
 }
 
@@ -314,17 +313,14 @@ namespace Maps.Plugins.Views.Services.DialogFactoryService.Dialogs
     {
         public string Title { get; protected set; }
 
-        public bool IsOpen { get; private set; }
-
         public void ShowDialog()
         {
-            IsOpen = true;
             MapsServices.GetService<IDialogService>().ShowCustomDialog(this);
         }
 
+        /// <summary>Closes the dialog's window.</summary>
         public virtual void Close()
         {
-            IsOpen = false;
         }
     }
 }
