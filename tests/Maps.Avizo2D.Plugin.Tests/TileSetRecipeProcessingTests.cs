@@ -16,6 +16,7 @@ using Maps.Avizo2D.Plugin.RecipeProcessing.Measures;
 using Maps.Avizo2D.Plugin.Service;
 using Maps.Avizo2D.Plugin.ViewModels;
 using Maps.Common.PerseusBase;
+using Maps.Common.Types;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Services.Layers.DataCache;
 using Maps.Sdk.StandIn.Host;
@@ -29,8 +30,8 @@ namespace Maps.Avizo2D.Plugin.Tests
     {
         private static readonly Guid microscope = Microscope.MicroscopeDependencies.PluginIds[0];
 
-        private static TileRecipeProcessingJob TileJob(TestBench bench, Guid resultLayer, int row, string image) =>
-            new TileRecipeProcessingJob(image, bench.WriteRecipe(), "None", false, Path.Combine(bench.SharedFolder, "tiles"), resultLayer, false, 1,
+        private static TileRecipeProcessingJob TileJob(TestBench bench, Guid resultLayer, int row, string image, string recipe = null) =>
+            new TileRecipeProcessingJob(image, recipe ?? bench.WriteRecipe(), "None", false, Path.Combine(bench.SharedFolder, "tiles"), resultLayer, false, 1,
                                         row, 0, 0, 0, LinearUnit.Micrometers, Avizo2DConstants.SingleInputFeatureOptions, CancellationToken.None);
 
         [Fact]
@@ -101,7 +102,7 @@ namespace Maps.Avizo2D.Plugin.Tests
                     Assert.Contains("finished 0,0", bench.Host.ImageData.TileEvents);
                     Assert.True(processed.Wait(TimeSpan.FromSeconds(20)));
                     Assert.Contains("finished 1,0", bench.Host.ImageData.TileEvents);
-                    Assert.False(worker.IsBusy());
+                    Assert.True(SpinWait.SpinUntil(() => !worker.IsBusy(), TimeSpan.FromSeconds(5)));
                     Assert.DoesNotContain("started 2,0", bench.Host.ImageData.TileEvents);
                 }
             }
@@ -155,56 +156,63 @@ namespace Maps.Avizo2D.Plugin.Tests
         }
 
         [Fact]
-        public void AcquisitionQueuesAJobPerAcquiredTileOfALayerWithARecipe()
+        public void AcquisitionImportsAResultPerAcquiredTileOfALayerWithARecipe()
         {
-            using (var bench = new TestBench())
+            using (var bench = new TestBench(new Avizo2DOptions { RecipeDuration = TimeSpan.FromMilliseconds(200) }))
             {
                 bench.StartPlugin();
-                var worker = new RecordingWorker();
                 var cache = new TileLayerDataCache<Avizo2DLayerParameters>(PluginGuidHolder.Guid, bench.Host);
-                var service = new RecipeProcessingService(cache, worker, u => new BaseAvizoLayersCreator(bench.Host.Layers, new MeasureAnnotationManager(), u), bench.PluginService);
                 var withRecipe = bench.Host.Layers.Add(new TileLayer("With recipe", microscope, 2, 2, 10, 10, 1e-6, "Grey"));
                 var without = bench.Host.Layers.Add(new TileLayer("Without", microscope, 2, 2, 10, 10, 1e-6, "Grey"));
-                var result = bench.Host.Layers.Add(new TileLayer("Result", Avizo2DConstants.ResultLayerPluginGuid, 2, 2, 10, 10, 1e-6));
+                var result = bench.Host.Layers.Add(new TileLayer("Result", Avizo2DConstants.ResultLayerPluginGuid, 2, 2, 10, 10, 1e-6) { PixelFormat = new LayerPixelFormat(16) });
                 var parameters = cache.GetOrCreateParameters(withRecipe);
                 parameters.RecipeFilePath = bench.WriteRecipe();
-                parameters.SelectedMeasure = "Standard Shape Analysis";
                 parameters.ResultLayerGuid = result.Guid;
 
                 bench.Host.AcquisitionJobs.Start(new AcquisitionJob(without.Guid));
-                bench.Host.ImageData.RaiseTileAcquired(without.Guid, 0, 0, 0, "without.tif");
+                bench.Host.ImageData.RaiseTileAcquired(without.Guid, 0, 0, 0, bench.WriteImage("without.tif", 10, 10));
                 bench.Host.AcquisitionJobs.Complete();
-                Assert.Empty(worker.Queued);
-
                 bench.Host.AcquisitionJobs.Start(new AcquisitionJob(withRecipe.Guid));
-                bench.Host.ImageData.RaiseTileAcquired(withRecipe.Guid, 0, 1, 0, "tile01.tif");
-                bench.Host.ImageData.RaiseTileAcquired(without.Guid, 1, 1, 0, "other.tif");
-                bench.Host.ImageData.RaiseTileAcquired(withRecipe.Guid, 1, 0, 0, "tile10.tif");
+                var expected = new List<string>();
+                foreach (var (row, column) in new[] { (0, 0), (0, 1), (1, 0), (1, 1) })
+                {
+                    var image = bench.WriteImage($"tile{row}{column}.tif", 10, 10, (row, column, 3));
+                    bench.Host.ImageData.RaiseTileAcquired(withRecipe.Guid, row, column, 0, image);
+                    bench.Host.ImageData.RaiseTileAcquired(without.Guid, row, column, 0, image);
+                    expected.Add($"acquired {row},{column},0 {Path.Combine(bench.Host.Layers.GetTilesLocation(result), $"tile{row}{column}.tif.img1.tif")}");
+                }
 
-                Assert.Equal(new[] { ("tile01.tif", 0, 1), ("tile10.tif", 1, 0) }, worker.Queued.Select(j => (j.ImageFilePath, j.Row, j.Column)));
-                Assert.All(worker.Queued, j => Assert.Equal((result.Guid, "Standard Shape Analysis", 1.0), (j.LayerGuid, j.MeasureName, j.PixelSize)));
-                Assert.Equal("Grey", result.ChannelDefinitions.Single().DisplayName);
-                Assert.True(bench.Host.LayerLocks[result.Guid].IsLocked);
+                bench.Host.AcquisitionJobs.Complete();
+
+                Assert.True(SpinWait.SpinUntil(() => !bench.Host.LayerLocks[result.Guid].IsLocked, TimeSpan.FromSeconds(20)));
+                Assert.Equal(expected, bench.Host.ImageData.TileEvents.Where(e => e.StartsWith("acquired")));
+                Assert.Equal(255, bench.Host.Histogram.MaxPixelIntensities[result.ChannelDefinitions.Single().Guid]);
             }
         }
 
         [Fact]
-        public void WorkerErrorStopsThatLayersQueueAndTellsTheUser()
+        public void AFailingTileStopsThatLayersQueueAndTellsTheUserAndTheWorkerGoesOn()
         {
             using (var bench = new TestBench())
             {
                 bench.StartPlugin();
-                var worker = new RecordingWorker();
-                var service = new RecipeProcessingService(new TileLayerDataCache<Avizo2DLayerParameters>(PluginGuidHolder.Guid, bench.Host), worker, null, bench.PluginService);
-                var result = bench.Host.Layers.Add(new TileLayer("Result", Avizo2DConstants.ResultLayerPluginGuid, 1, 1, 10, 10, 1e-6));
-                var job = TileJob(bench, result.Guid, 0, "tile.tif");
-                service.LockRecipeLayer(job.LayerGuid, true);
+                var service = (RecipeProcessingService)bench.RecipeService;
+                var result = bench.Host.Layers.Add(new TileLayer("Result", Avizo2DConstants.ResultLayerPluginGuid, 2, 1, 10, 10, 1e-6));
+                var image = bench.WriteImage("tile.tif", 4, 4);
+                var outside = Path.Combine(bench.FolderPath, "recipe.hxisp");
+                File.WriteAllText(outside, "recipe");
+                service.LockRecipeLayer(result.Guid, true);
 
-                worker.RaiseError(new RecipeProcessingJobErrorEventArgs(job, RecipeProcessingStatusType.CommunicationFail, new Exception("Avizo2D is gone.")));
+                service.QueueTileRecipeProcessingJob(TileJob(bench, result.Guid, 0, image, outside));
+                service.QueueTileRecipeProcessingJob(TileJob(bench, result.Guid, 1, image, outside));
+                service.QueueTileRecipeProcessingJob(TileJob(bench, Guid.NewGuid(), 2, image));
 
-                Assert.Equal(new Guid?[] { job.LayerGuid }, worker.Dequeued);
-                Assert.False(bench.Host.LayerLocks[job.LayerGuid].IsLocked);
-                Assert.Equal("Error during recipe processing with Amira-Avizo2D: Avizo2D is gone.", bench.Host.Dialogs.Messages.Single());
+                Assert.True(SpinWait.SpinUntil(() => !service.VerifyRecipeProcessingJobsRunning(), TimeSpan.FromSeconds(20)));
+                Assert.Equal(new[] { "started 0,0", "finished 0,0", "started 2,0" }, bench.Host.ImageData.TileEvents.Take(3));
+                Assert.Contains("finished 2,0", bench.Host.ImageData.TileEvents);
+                Assert.DoesNotContain("started 1,0", bench.Host.ImageData.TileEvents);
+                Assert.False(bench.Host.LayerLocks[result.Guid].IsLocked);
+                Assert.StartsWith($"Error during recipe processing with Amira-Avizo2D: Could not perform tile recipe processing for '{image}'.", bench.Host.Dialogs.Messages.Single());
             }
         }
 
@@ -249,29 +257,6 @@ namespace Maps.Avizo2D.Plugin.Tests
             public double Progress { get; set; }
             public bool CanBeStarted => true;
             public string ErrorMessage => null;
-        }
-
-        /// <summary>A tile worker that only records the jobs queued and dequeued.</summary>
-        private sealed class RecordingWorker : IRecipeProcessingJobWorker
-        {
-            public List<TileRecipeProcessingJob> Queued { get; } = new List<TileRecipeProcessingJob>();
-            public List<Guid?> Dequeued { get; } = new List<Guid?>();
-
-            public event EventHandler<RecipeProcessingJobErrorEventArgs> Error;
-            public event EventHandler StateChanged { add { } remove { } }
-            public event EventHandler<RecipeProcessingJobWarningEventArgs> Warning { add { } remove { } }
-            public event EventHandler<ImageRecipeResultEventArgs<TileRecipeProcessingJob>> RecipeResultReceived { add { } remove { } }
-            public event EventHandler<TileRecipeProcessedEventArgs> TileRecipeProcessed { add { } remove { } }
-
-            public void RaiseError(RecipeProcessingJobErrorEventArgs e) => Error?.Invoke(this, e);
-
-            public void EnqueueJobs(IEnumerable<TileRecipeProcessingJob> jobs) => Queued.AddRange(jobs);
-            public void DequeueJobs(IEnumerable<TileRecipeProcessingJob> jobs) => Queued.RemoveAll(jobs.Contains);
-            public void DequeueJobs(Guid? recipeLayerGuid = null) => Dequeued.Add(recipeLayerGuid);
-            public void EnumerateJobs(Action<TileRecipeProcessingJob> action) => Queued.ToList().ForEach(action);
-            public bool IsBusy() => Queued.Count > 0;
-            public void Stop() => Queued.Clear();
-            public void Dispose() => Stop();
         }
     }
 }

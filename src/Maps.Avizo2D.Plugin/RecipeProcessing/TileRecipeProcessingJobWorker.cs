@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Rendario.Applications.Common;
 using Maps.Avizo2D.Plugin.Interoperability.Connection.Extensions;
 using Maps.Avizo2D.Plugin.Properties;
@@ -21,6 +22,8 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing
         private readonly IImageDataService imageDataService;
 
         #endregion
+
+        private Thread workerThread;
 
         public event EventHandler<RecipeProcessingJobErrorEventArgs> Error;
         public event EventHandler<RecipeProcessingJobWarningEventArgs> Warning;
@@ -50,7 +53,8 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing
             DequeueJobs(listJobs);
             foreach (var x in listJobs)
             {
-                if (x.Running)
+                // The worker's own thread (an error raised while it runs a job) cannot wait for that job.
+                if (x.Running && Thread.CurrentThread != workerThread)
                 {
                     x.Finished.WaitOne();
                 }
@@ -62,6 +66,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing
         protected override bool DoWork(TileRecipeProcessingJob job)
         {
             var success = false;
+            workerThread = Thread.CurrentThread;
 
             imageDataService.TileStarted(job.LayerGuid, job.Row, job.Column);
 

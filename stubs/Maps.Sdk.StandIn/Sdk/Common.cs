@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Windows.Media.Imaging;
 using Maps.Common.Types;
 using Maps.Plugins.Interfaces;
 
@@ -121,24 +120,32 @@ namespace Maps.Common.Utils
 
     public static class ImageUtilities
     {
-        /// <summary>Reads the size and pixel format of an image file (WPF decoding).</summary>
-        public static bool GetImageParameters(string path, out int width, out int height, out System.Windows.Media.PixelFormat pixelFormat)
+        /// <summary>Reads the size and bits per pixel of an uncompressed grayscale TIFF file from its first directory.</summary>
+        public static bool GetImageParameters(string path, out int width, out int height, out LayerPixelFormat pixelFormat)
         {
             width = height = 0;
             pixelFormat = default;
-            if (!File.Exists(path))
+            var data = File.Exists(path) ? File.ReadAllBytes(path) : new byte[0];
+            if (data.Length < 8 || (data[0] != 'I' && data[0] != 'M'))
             {
                 return false;
             }
 
-            using (var stream = File.OpenRead(path))
+            int Read(long offset, int size) => Enumerable.Range(0, size).Sum(i => data[offset + i] << 8 * (data[0] == 'I' ? i : size - 1 - i));
+            var directory = Read(4, 4);
+            for (var i = 0; i < Read(directory, 2); i++)
             {
-                var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
-                width = frame.PixelWidth;
-                height = frame.PixelHeight;
-                pixelFormat = frame.Format;
-                return true;
+                var entry = directory + 2 + i * 12;
+                var value = Read(entry + 8, Read(entry + 2, 2) == 3 ? 2 : 4);
+                switch (Read(entry, 2))
+                {
+                    case 256: width = value; break;
+                    case 257: height = value; break;
+                    case 258: pixelFormat = new LayerPixelFormat(value); break;
+                }
             }
+
+            return true;
         }
     }
 }

@@ -135,10 +135,10 @@ namespace Maps.Plugins.Services.Layers.DataCache
     {
     }
 
-    /// <summary>Parameters a plug-in keeps for each tile layer.</summary>
+    /// <summary>Parameters a plug-in keeps for each tile layer, kept with the layer as MAPS does: every cache of the plug-in sees them.</summary>
     public class TileLayerDataCache<T> : ITileLayerDataCache<T> where T : class, new()
     {
-        private readonly Dictionary<Guid, T> parameters = new Dictionary<Guid, T>();
+        private static readonly Dictionary<(Guid, Guid), T> parameters = new Dictionary<(Guid, Guid), T>();
 
         public TileLayerDataCache(Guid pluginGuid, IServiceLocator serviceLocator)
         {
@@ -151,7 +151,7 @@ namespace Maps.Plugins.Services.Layers.DataCache
         {
             lock (parameters)
             {
-                return layer != null && parameters.TryGetValue(layer.Guid, out var value) ? value : null;
+                return layer != null && parameters.TryGetValue((PluginGuid, layer.Guid), out var value) ? value : null;
             }
         }
 
@@ -164,9 +164,9 @@ namespace Maps.Plugins.Services.Layers.DataCache
 
             lock (parameters)
             {
-                if (!parameters.TryGetValue(layer.Guid, out var value))
+                if (!parameters.TryGetValue((PluginGuid, layer.Guid), out var value))
                 {
-                    parameters[layer.Guid] = value = new T();
+                    parameters[(PluginGuid, layer.Guid)] = value = new T();
                 }
 
                 return value;
