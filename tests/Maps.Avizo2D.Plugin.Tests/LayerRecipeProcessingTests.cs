@@ -2,9 +2,11 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Maps.Avizo.Common.Helpers;
 using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.RecipeProcessing;
 using Maps.Avizo2D.Plugin.RecipeProcessing.Jobs;
+using Maps.Avizo2D.Plugin.Service.Helpers;
 using Maps.Avizo2D.Plugin.ViewModels;
 using Maps.Plugins.ViewModels;
 using Maps.Sdk.StandIn.Host;
@@ -151,6 +153,33 @@ namespace Maps.Avizo2D.Plugin.Tests
                 Assert.True(SpinWait.SpinUntil(() => bench.Host.ProcessingJobs.Queued.Any(), TimeSpan.FromSeconds(10)));
                 var job = (ImageRecipeProcessingJob)bench.Host.ProcessingJobs.Queued.Single();
                 Assert.Equal((dialog.RecipeFilePath, "Standard Shape Analysis", true), (job.RecipeFilePath, job.MeasureName, job.VisualizeAOI));
+            }
+        }
+
+        [Fact]
+        public void OptionsDialogReloadsTheMeasureListAndACancelledReloadEndsTheLoading()
+        {
+            using (var bench = new TestBench())
+            {
+                bench.StartPlugin();
+                bench.Host.Selection.CurrentLayer = bench.Host.Layers.Add(new ImageLayer("Image", 10, 10, 1e-6, "Grey"));
+                var dialog = new Avizo2DRecipeProcessingOptionsViewModel(bench.RecipeService, bench.Host.Selection, bench.PluginService, bench.Configuration);
+                var instance = bench.PluginService.Connection.InstanceSettings;
+                instance.MeasuresList = new[] { "None" };
+
+                dialog.ReloadMeasureListCommand.Execute(null);
+                Assert.True(SpinWait.SpinUntil(() => !Avizo2DConnectionServiceHelpers.IsLoadingMeasures, TimeSpan.FromSeconds(10)));
+                Assert.Equal(new[] { "None", "Basic Analysis", "Standard Shape Analysis" }, instance.MeasuresList);
+
+                // Settings applied as the reload starts cancel it
+                EventHandler cancel = (s, e) => CancellationConnection.Cancel();
+                Avizo2DConnectionServiceHelpers.IsLoadingMeasuresChanged += cancel;
+                instance.MeasuresList = new[] { "None" };
+                dialog.ReloadMeasureListCommand.Execute(null);
+                Avizo2DConnectionServiceHelpers.IsLoadingMeasuresChanged -= cancel;
+                Assert.True(SpinWait.SpinUntil(() => !Avizo2DConnectionServiceHelpers.IsLoadingMeasures, TimeSpan.FromSeconds(10)));
+                Assert.Equal(new[] { "None" }, instance.MeasuresList);
+                Assert.True(dialog.ReloadMeasureListCommand.CanExecute(null));
             }
         }
 

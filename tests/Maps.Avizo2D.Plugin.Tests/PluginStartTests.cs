@@ -66,6 +66,7 @@ namespace Maps.Avizo2D.Plugin.Tests
                     new DataContractSerializer(typeof(Avizo2DConnectionSettings_3_17)).WriteObject(stream, new Avizo2DConnectionSettings_3_17(old) { TimeOut = 7 });
                 }
 
+                Assert.True(bench.Host.Configuration.GetSettings<Avizo2DConnectionSettings_3_17>(PluginGuidHolder.Guid).Connection.IsConnectionValid);
                 bench.StartPlugin(storeSettings: false);
 
                 var connection = FactoryLocator.Current.GetService<IAvizo2DConnectionService>().Connection;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Threading;
 using Avizo2DStandIn;
 using Maps.Avizo2D.Plugin.Configuration;
@@ -52,6 +53,20 @@ namespace Maps.Avizo2D.Plugin.Tests
                 Assert.Equal(new[] { "started 0,0", $"acquired 0,0,0 {result}", "finished 0,0" }, bench.Host.ImageData.TileEvents);
                 Assert.True(bench.Host.ImageData.HasTileImage(layer, 0, 0, 0, 0, 0));
                 worker.Dispose();
+            }
+        }
+
+        [Fact]
+        public void ATileJobIsRestoredWithItsFeatureOptions()
+        {
+            using (var bench = new TestBench())
+            {
+                var serializer = new DataContractSerializer(typeof(TileRecipeProcessingJob));
+                var stream = new MemoryStream();
+                serializer.WriteObject(stream, TileJob(bench, Guid.NewGuid(), 2, "tile.tif"));
+                stream.Position = 0;
+                var restored = (TileRecipeProcessingJob)serializer.ReadObject(stream);
+                Assert.Equal((Avizo2DConstants.SingleInputFeatureOptions, 2), (restored.FeatureOptions, restored.Row));
             }
         }
 

@@ -299,6 +299,8 @@ namespace Maps.Avizo2D.Plugin.Configuration
         [OnDeserializedAttribute]
         internal void OnDeserialized(StreamingContext context)
         {
+            isConnectionValid = true;
+
             if (mapsPort == default(int))
             {
                 mapsPort = FactoryLocator.Current.GetService<IAvizo2DConfiguration>().DefaultMapsPort;

@@ -45,10 +45,19 @@ namespace Maps.Avizo2D.Plugin.Service.Helpers
                     GetRecipeMeasureList(token).
                     ToMeasureListFormat();
 
-            avizo2DConnectionService.Connection.InstanceSettings.MeasuresList =
-                await Task.Run(ReloadDataAsync, token);
-
-            IsLoadingMeasures = false;
+            try
+            {
+                avizo2DConnectionService.Connection.InstanceSettings.MeasuresList =
+                    await Task.Run(ReloadDataAsync, token);
+            }
+            catch (OperationCanceledException)
+            {
+                // Cancelled before it started (settings updated or processing cancelled): the list stays as it was
+            }
+            finally
+            {
+                IsLoadingMeasures = false;
+            }
         }
 
         public static void UpdateConnectionSettingsValidity()

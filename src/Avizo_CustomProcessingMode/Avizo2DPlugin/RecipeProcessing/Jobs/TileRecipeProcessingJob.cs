@@ -104,7 +104,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.Jobs
         /// Gets a value indicating whether indicating the metric output to Avizo 2D.
         /// </summary>
         [DataMember]
-        public Avizo2DFeatureOptions FeatureOptions { get; }
+        public Avizo2DFeatureOptions FeatureOptions { get; private set; }
 
         /// <summary>
         /// Gets the default linear unit of the layer.
