@@ -1,7 +1,7 @@
 using System;
 using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Interoperability.Connection;
-using Rendario.Types;
+using Fei.Types;
 using Xunit;
 
 namespace Maps.Avizo2D.Plugin.Tests

@@ -8,7 +8,7 @@ using Avizo2DStandIn;
 using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Interoperability.Connection;
 using Maps.Avizo2D.Plugin.Interoperability.Connection.Extensions;
-using Rendario.Types;
+using Fei.Types;
 using Xunit;
 
 namespace Maps.Avizo2D.Plugin.Tests

@@ -10,7 +10,7 @@ using Maps.Avizo2D.Plugin.Service.Helpers;
 using Maps.Avizo2D.Plugin.ViewModels;
 using Maps.Plugins.ViewModels;
 using Maps.Sdk.StandIn.Host;
-using Rendario.Types;
+using Fei.Types;
 using Xunit;
 
 namespace Maps.Avizo2D.Plugin.Tests

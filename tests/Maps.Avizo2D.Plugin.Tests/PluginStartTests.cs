@@ -9,7 +9,7 @@ using Maps.Avizo2D.Plugin.RecipeProcessing.Jobs;
 using Maps.Avizo2D.Plugin.Service.Interfaces;
 using Maps.Avizo2D.Plugin.Settings;
 using Maps.Plugins.Services.JobEngine;
-using Rendario.Types;
+using Fei.Types;
 using Xunit;
 
 namespace Maps.Avizo2D.Plugin.Tests

@@ -18,7 +18,7 @@ using Maps.Common.Types;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Services.Layers.DataCache;
 using Maps.Sdk.StandIn.Host;
-using Rendario.Types;
+using Fei.Types;
 using Xunit;
 
 namespace Maps.Avizo2D.Plugin.Tests

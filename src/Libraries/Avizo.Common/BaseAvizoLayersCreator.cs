@@ -6,7 +6,7 @@ using Maps.Avizo.Common.Types;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Interfaces.Services.DataImportService;
-using Rendario.Types;
+using Fei.Types;
 
 namespace Maps.Avizo.Common
 {

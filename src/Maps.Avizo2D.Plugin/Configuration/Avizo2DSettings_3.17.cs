@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 
-using Rendario.Types;
+using Fei.Types;
 using Maps.Avizo.Common.Interfaces;
 using Maps.Avizo.Common;
 using Maps.Avizo.Common.Locator;

@@ -1,4 +1,4 @@
-using Rendario.Types;
+using Fei.Types;
 using System;
 using System.Collections.Generic;
 

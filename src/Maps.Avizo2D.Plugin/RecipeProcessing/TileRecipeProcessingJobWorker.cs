@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Rendario.Applications.Common;
+using Fei.Applications.Common;
 using Maps.Avizo2D.Plugin.Interoperability.Connection.Extensions;
 using Maps.Avizo2D.Plugin.Properties;
 using Maps.Avizo2D.Plugin.RecipeProcessing.Events;

@@ -3,7 +3,7 @@ namespace Maps.Avizo2D.Plugin.Segmentation
     using System;
     using System.Collections.Generic;
     using System.Runtime.Serialization;
-    using Rendario.Applications.Common;
+    using Fei.Applications.Common;
 
     /// <summary>
     /// Job definition for the Avizo 2D plugin.

@@ -4,7 +4,7 @@ namespace Maps.Avizo2D.Plugin.Segmentation
     using System.Collections.Generic;
     using System.IO;
     using System.Reflection;
-    using Rendario.Applications.Common;
+    using Fei.Applications.Common;
     using Maps.Avizo.Common.Helpers;
     using Maps.Avizo.Common.Locator;
     using Maps.Avizo2D.Plugin.Configuration.Interfaces;
@@ -15,9 +15,9 @@ namespace Maps.Avizo2D.Plugin.Segmentation
     using Maps.Plugins.Interfaces.Services;
 
     /// <summary>
-    /// Job worker based on Rendario.Applications.Common.QueuedJobWorker.
+    /// Job worker based on Fei.Applications.Common.QueuedJobWorker.
     /// </summary>
-    /// <seealso cref="Rendario.Applications.Common.QueuedJobWorker{SegmentationJob}" />
+    /// <seealso cref="Fei.Applications.Common.QueuedJobWorker{SegmentationJob}" />
     /// <seealso cref="Maps.Avizo2D.Plugin.Segmentation.Interfaces.ISegmentationJobWorker" />
     public class SegmentationJobWorker : QueuedJobWorker<SegmentationJob>, ISegmentationJobWorker
     {

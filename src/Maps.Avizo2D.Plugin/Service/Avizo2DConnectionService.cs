@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 
-using Rendario.Types;
+using Fei.Types;
 
 using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Interoperability.Connection;

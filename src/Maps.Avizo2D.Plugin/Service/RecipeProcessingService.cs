@@ -1,4 +1,4 @@
-using Rendario.Types;
+using Fei.Types;
 using Maps.Avizo.Common.Helpers;
 using Maps.Avizo.Common.Interfaces;
 using Maps.Avizo.Common.Locator;
@@ -151,7 +151,7 @@ namespace Maps.Avizo2D.Plugin.Service
                     var outputImagePath = GetUniqueFilePath(layer, "stitched-layer-" + Path.GetFileNameWithoutExtension(recipeFilePath));
 
                     // Pixel size is necessary for shape analysis
-                    double pixelSize = layer.Width.ToRendarioType().GetValue(a2dConnectionService.Connection.InstanceSettings.DefaultUnit) / layer.WidthInPixels;
+                    double pixelSize = layer.Width.ToFeiType().GetValue(a2dConnectionService.Connection.InstanceSettings.DefaultUnit) / layer.WidthInPixels;
 
                     var combinedFeatureOptions = a2dConnectionService.Connection.InstanceSettings.FeatureOptions.GetCommonFeatureOptions(imgLayerFeatureOptions);
                     var combinedMeasureFile = GetUniqueFilePath(layer, "CombinedMeasure", ".csv");
@@ -168,7 +168,7 @@ namespace Maps.Avizo2D.Plugin.Service
             {
                 if (a2dConnectionService.Connection.HasFeatureOption(Avizo2DFeatureOptions.RecipeProcessingPostAcq_SingleInput | Avizo2DFeatureOptions.RecipeProcessingPostAcq_MultiInput))
                 {
-                    double pixelSize = layer.TileHfw.ToRendarioType().GetValue(a2dConnectionService.Connection.InstanceSettings.DefaultUnit) / layer.TilePixelWidth;
+                    double pixelSize = layer.TileHfw.ToFeiType().GetValue(a2dConnectionService.Connection.InstanceSettings.DefaultUnit) / layer.TilePixelWidth;
 
                     var combinedFeatureOptions = a2dConnectionService.Connection.InstanceSettings.FeatureOptions.GetCommonFeatureOptions(postAcqFeatureOptions);
 
@@ -193,11 +193,11 @@ namespace Maps.Avizo2D.Plugin.Service
             double pixelSize;
             if (resultLayer is ITileLayer tileLayer)
             {
-                pixelSize = tileLayer.TileHfw.ToRendarioType().GetValue(defaultUnit) / tileLayer.TilePixelWidth;
+                pixelSize = tileLayer.TileHfw.ToFeiType().GetValue(defaultUnit) / tileLayer.TilePixelWidth;
             }
             else if (resultLayer is IImageLayer imageLayer)
             {
-                pixelSize = imageLayer.Width.ToRendarioType().GetValue(defaultUnit) / imageLayer.WidthInPixels;
+                pixelSize = imageLayer.Width.ToFeiType().GetValue(defaultUnit) / imageLayer.WidthInPixels;
             }
             else
             {
@@ -550,7 +550,7 @@ namespace Maps.Avizo2D.Plugin.Service
 
             var layerResultGuid = layerResult.Guid;
             var layerCancelSource = LockRecipeLayer(layerResultGuid, false);
-            var pixelSize = layerResult.TileHfw.ToRendarioType().GetValue(defaultUnit) / layerResult.TilePixelWidth;
+            var pixelSize = layerResult.TileHfw.ToFeiType().GetValue(defaultUnit) / layerResult.TilePixelWidth;
 
             jobEventHandler = (s, e) =>
             {
@@ -592,7 +592,7 @@ namespace Maps.Avizo2D.Plugin.Service
 
             var layerResultGuid = recipeTileLayer.Guid;
             var layerCancelSource = LockRecipeLayer(layerResultGuid, false);
-            var pixelSize = recipeTileLayer.TileHfw.ToRendarioType().GetValue(defaultUnit) / recipeTileLayer.TilePixelWidth;
+            var pixelSize = recipeTileLayer.TileHfw.ToFeiType().GetValue(defaultUnit) / recipeTileLayer.TilePixelWidth;
 
             var combinedMeasureFile = Path.Combine(outputDirectoryPath, "CombinedMeasure.csv");
 
@@ -791,12 +791,12 @@ namespace Maps.Avizo2D.Plugin.Service
             var offsetY = Length.Empty;
             if (recipeLayer is ITileLayer recipeTileLayer)
             {
-                offsetX = column * (recipeTileLayer.TileHfw.ToRendarioType() - (recipeTileLayer.TileHfw.ToRendarioType() * recipeTileLayer.HorizontalOverlap));
-                offsetY = row * (recipeTileLayer.TileVfw.ToRendarioType() - (recipeTileLayer.TileVfw.ToRendarioType() * recipeTileLayer.VerticalOverlap));
+                offsetX = column * (recipeTileLayer.TileHfw.ToFeiType() - (recipeTileLayer.TileHfw.ToFeiType() * recipeTileLayer.HorizontalOverlap));
+                offsetY = row * (recipeTileLayer.TileVfw.ToFeiType() - (recipeTileLayer.TileVfw.ToFeiType() * recipeTileLayer.VerticalOverlap));
             }
 
             var aoiMeasurement = await Task.Run(() => MeasureFileReader.LoadAOIsFrom(measureFilePath, ';',
-                recipeLayer.Width.ToRendarioType(), recipeLayer.Height.ToRendarioType(),
+                recipeLayer.Width.ToFeiType(), recipeLayer.Height.ToFeiType(),
                 offsetX, offsetY,
                 pixelSize, defaultUnit), token)
                                         .ContinueWith(t =>

@@ -742,7 +742,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
                 return supportedFeatures;
             }
 
-            ICommandResult<Rendario.Types.LinearUnit> resultUnit = avizo2DConnectionService.GetDefaultUnit(cancellationToken: currentToken, avizo2DConnection: connection);
+            ICommandResult<Fei.Types.LinearUnit> resultUnit = avizo2DConnectionService.GetDefaultUnit(cancellationToken: currentToken, avizo2DConnection: connection);
 
             if (resultUnit.Status == CommandStatus.Success)
             {

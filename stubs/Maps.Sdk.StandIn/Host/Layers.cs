@@ -34,12 +34,12 @@ namespace Maps.Sdk.StandIn.Host
 
     public class AnnotationLayer : Layer, IAnnotationLayer
     {
-        public AnnotationLayer(string displayName, Guid pluginGuid, System.Collections.Generic.IList<Rendario.Types.Point> outline) : base(displayName, pluginGuid)
+        public AnnotationLayer(string displayName, Guid pluginGuid, System.Collections.Generic.IList<Fei.Types.Point> outline) : base(displayName, pluginGuid)
         {
             Outline = outline;
         }
 
-        public System.Collections.Generic.IList<Rendario.Types.Point> Outline { get; }
+        public System.Collections.Generic.IList<Fei.Types.Point> Outline { get; }
     }
 
     public class ChannelDefinition : IChannelDefinition, ICloneable

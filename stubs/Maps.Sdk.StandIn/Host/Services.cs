@@ -168,7 +168,7 @@ namespace Maps.Sdk.StandIn.Host
 
         public ILayer CreateLayerGroup(string displayName, ILayer parent) => Add(new LayerGroup(displayName), parent);
 
-        public IAnnotationLayer CreateAnnotationLayer(string displayName, ILayer parent, Guid pluginGuid, IList<Rendario.Types.Point> outline) =>
+        public IAnnotationLayer CreateAnnotationLayer(string displayName, ILayer parent, Guid pluginGuid, IList<Fei.Types.Point> outline) =>
             Add(new AnnotationLayer(displayName, pluginGuid, outline), parent);
 
         private (ILayer Layer, ILayer Parent) Find(Guid layerGuid)

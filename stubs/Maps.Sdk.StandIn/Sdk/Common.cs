@@ -95,15 +95,15 @@ namespace Maps.Common.Extensions
             return string.Join(Environment.NewLine, messages);
         }
 
-        public static Rendario.Types.Length ToRendarioType(this Length length)
+        public static Fei.Types.Length ToFeiType(this Length length)
         {
-            return new Rendario.Types.Length(length.Meters, Rendario.Types.LinearUnit.Meters);
+            return new Fei.Types.Length(length.Meters, Fei.Types.LinearUnit.Meters);
         }
 
-        public static Rendario.Types.Point ToBaseType(this StagePosition position)
+        public static Fei.Types.Point ToBaseType(this StagePosition position)
         {
-            return new Rendario.Types.Point(new Rendario.Types.Length(position.X, Rendario.Types.LinearUnit.Meters),
-                                            new Rendario.Types.Length(position.Y, Rendario.Types.LinearUnit.Meters));
+            return new Fei.Types.Point(new Fei.Types.Length(position.X, Fei.Types.LinearUnit.Meters),
+                                            new Fei.Types.Length(position.Y, Fei.Types.LinearUnit.Meters));
         }
     }
 }

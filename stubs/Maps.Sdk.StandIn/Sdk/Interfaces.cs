@@ -133,7 +133,7 @@ namespace Maps.Plugins.Interfaces
 
     public interface IAnnotationLayer : ILayer
     {
-        IList<Rendario.Types.Point> Outline { get; }
+        IList<Fei.Types.Point> Outline { get; }
     }
 
     public interface IAnnotationManager
@@ -248,7 +248,7 @@ namespace Maps.Plugins.Interfaces.Services
         string GetTilesLocation(ITileLayer layer);
         Guid? CreatePyramidImageFrom(string imagePath, IImageLayer sourceLayer, IProgressTracker tracker, CancellationToken token, ref string errorMessage);
         ILayer CreateLayerGroup(string displayName, ILayer parent);
-        IAnnotationLayer CreateAnnotationLayer(string displayName, ILayer parent, Guid pluginGuid, IList<Rendario.Types.Point> outline);
+        IAnnotationLayer CreateAnnotationLayer(string displayName, ILayer parent, Guid pluginGuid, IList<Fei.Types.Point> outline);
     }
 
     public interface IImagePyramid

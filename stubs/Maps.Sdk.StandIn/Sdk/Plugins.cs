@@ -68,7 +68,7 @@ namespace Maps.Plugins.Data.VisibleLayers
 
     public class TileCopyParameters
     {
-        public TileCopyParameters(string displayName, ILayer parent, Rendario.Types.Point stagePosition, Guid pluginGuid, AcquisitionParameterCopyOptions options)
+        public TileCopyParameters(string displayName, ILayer parent, Fei.Types.Point stagePosition, Guid pluginGuid, AcquisitionParameterCopyOptions options)
         {
             DisplayName = displayName;
             Parent = parent;
@@ -79,7 +79,7 @@ namespace Maps.Plugins.Data.VisibleLayers
 
         public string DisplayName { get; }
         public ILayer Parent { get; }
-        public Rendario.Types.Point StagePosition { get; }
+        public Fei.Types.Point StagePosition { get; }
         public Guid PluginGuid { get; }
         public AcquisitionParameterCopyOptions Options { get; }
     }

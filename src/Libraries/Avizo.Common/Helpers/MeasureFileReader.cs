@@ -4,7 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Maps.Avizo.Common.Types;
-using Rendario.Types;
+using Fei.Types;
 
 namespace Maps.Avizo.Common.Helpers
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Rendario.Types;
+using Fei.Types;
 
 namespace Maps.Avizo.Common.Types
 {

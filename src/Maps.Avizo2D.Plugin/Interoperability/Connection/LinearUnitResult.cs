@@ -1,4 +1,4 @@
-using Rendario.Types;
+using Fei.Types;
 
 namespace Maps.Avizo2D.Plugin.Interoperability.Connection
 {

@@ -1,5 +1,5 @@
 using System;
-using Rendario.Applications.Common;
+using Fei.Applications.Common;
 using Maps.Avizo2D.Plugin.RecipeProcessing.Events;
 using Maps.Avizo2D.Plugin.RecipeProcessing.Jobs;
 

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading;
-using Rendario.Applications.Common;
-using Rendario.Types;
+using Fei.Applications.Common;
+using Fei.Types;
 using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.RecipeProcessing.Interfaces;
 

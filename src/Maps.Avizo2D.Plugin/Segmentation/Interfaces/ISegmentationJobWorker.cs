@@ -1,4 +1,4 @@
-using Rendario.Applications.Common;
+using Fei.Applications.Common;
 using Maps.Common.PerseusBase;
 using System;
 using System.IO;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Rendario.Types;
+using Fei.Types;
 using Maps.Avizo.Common.Helpers;
 using Maps.Avizo.Common.Locator;
 using Maps.Avizo2D.Plugin.Interoperability;

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Collections.Generic;
 using System.Threading;
-using Rendario.Types;
+using Fei.Types;
 using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Interoperability.Connection;
 using Maps.Avizo2D.Plugin.Interoperability.Connection.Interfaces;

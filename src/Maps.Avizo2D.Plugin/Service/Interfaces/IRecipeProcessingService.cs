@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Rendario.Types;
+using Fei.Types;
 using Maps.Avizo2D.Plugin.RecipeProcessing.Interfaces;
 using Maps.Avizo2D.Plugin.RecipeProcessing.Jobs;
 using Maps.Plugins.Interfaces;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using Maps.Avizo2D.Plugin.Interoperability;
-using Rendario.Types;
+using Fei.Types;
 
 namespace Maps.Avizo2D.Plugin.Settings.Interfaces
 {

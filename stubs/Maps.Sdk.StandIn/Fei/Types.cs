@@ -1,10 +1,10 @@
-// Stand-in for the Rendario.Types library of MAPS (units and lengths): only the members the plug-in calls.
+// Stand-in for the Fei.Types library of MAPS (units and lengths): only the members the plug-in calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 
-namespace Rendario.Types
+namespace Fei.Types
 {
     [DataContract]
     public class UnitDefinition

@@ -1,11 +1,11 @@
-// Stand-in for Rendario.Applications.Common (queued job worker): a real worker that runs DoWork on its own thread.
+// Stand-in for Fei.Applications.Common (queued job worker): a real worker that runs DoWork on its own thread.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading;
 
-namespace Rendario.Applications.Common
+namespace Fei.Applications.Common
 {
     [DataContract(IsReference = true)]
     public abstract class JobBase
