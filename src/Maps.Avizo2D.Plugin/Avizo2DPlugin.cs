@@ -127,7 +127,7 @@ namespace Maps.Avizo2D.Plugin
             FactoryLocator.Current.RegisterService<IAvizo2DConfiguration>(() => avizo2DConfiguration);
 
             configurationProvider = serviceFactory.GetService<IConfigurationProvider>();
-            configurationProvider.Register(PluginGuidHolder.Guid, "Amira-Avizo2D");
+            configurationProvider.Register(PluginGuidHolder.Guid, Avizo2DConstants.ProductName);
 
             // not using default configurations because we have multiple settings with the same type
             a2DConnections = configurationProvider.GetSettings<Avizo2DConnectionSettings>(PluginGuidHolder.Guid);

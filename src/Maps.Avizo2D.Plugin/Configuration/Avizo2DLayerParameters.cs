@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.Serialization;
 using System.ComponentModel;
+using Maps.Avizo2D.Plugin.Interoperability;
 
 namespace Maps.Avizo2D.Plugin.Configuration
 {
@@ -12,7 +13,7 @@ namespace Maps.Avizo2D.Plugin.Configuration
         private string recipeFilePath;
 
         [DataMember]
-        private string selectedMeasure = "None";
+        private string selectedMeasure = Avizo2DConstants.NoneMeasureGroup;
 
         [DataMember]
         private Guid resultLayerGuid;

@@ -2,6 +2,7 @@ using Maps.Avizo.Common.Interfaces;
 using Maps.Avizo2D.Plugin.Configuration.Interfaces;
 using System;
 using System.ComponentModel;
+using System.Net;
 using System.Runtime.Serialization;
 
 namespace Maps.Avizo2D.Plugin.Configuration
@@ -83,7 +84,7 @@ namespace Maps.Avizo2D.Plugin.Configuration
 
         public Avizo2DSettings(int listenPort)
         {
-            if (listenPort < 0 || listenPort > 65535) { throw new ArgumentOutOfRangeException(string.Format("Avizo2D listening port is not between {0} and {1}", 0, 65535)); }
+            if (listenPort < IPEndPoint.MinPort || listenPort > IPEndPoint.MaxPort) { throw new ArgumentOutOfRangeException(string.Format("Avizo2D listening port is not between {0} and {1}", IPEndPoint.MinPort, IPEndPoint.MaxPort)); }
             AvizoPort = listenPort;
             AvizoHost = "127.0.0.1";
             MapsHost = "127.0.0.1";

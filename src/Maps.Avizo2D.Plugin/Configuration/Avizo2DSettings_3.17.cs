@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Runtime.Serialization;
 
 using Fei.Types;
@@ -67,20 +68,20 @@ namespace Maps.Avizo2D.Plugin.Configuration
                                       int listenMapsPort,
                                       Avizo2DInstanceVersions? avizo2DInstance)
         {
-            if (listenAvizoPort < 0 ||
-                listenAvizoPort > 65535)
+            if (listenAvizoPort < IPEndPoint.MinPort ||
+                listenAvizoPort > IPEndPoint.MaxPort)
             {
                 throw new ArgumentOutOfRangeException(string.Format("Avizo2D listening port is not between {0} and {1}",
-                                                                    0,
-                                                                    65535));
+                                                                    IPEndPoint.MinPort,
+                                                                    IPEndPoint.MaxPort));
             }
 
-            if (listenMapsPort < 0 ||
-                listenMapsPort > 65535)
+            if (listenMapsPort < IPEndPoint.MinPort ||
+                listenMapsPort > IPEndPoint.MaxPort)
             {
                 throw new ArgumentOutOfRangeException(string.Format("Maps listening port is not between {0} and {1}",
-                                                                    0,
-                                                                    65535));
+                                                                    IPEndPoint.MinPort,
+                                                                    IPEndPoint.MaxPort));
             }
 
             AvizoPort = listenAvizoPort;

@@ -170,7 +170,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing
         private static string GenerateA2DFile(IAvizo2DConnectionSettings avizo2DSettings, IImageRecipeProcessingJob job,
             int listenPort)
         {
-            var outputFilePath = Path.Combine(job.OutputDirectory, Path.GetFileName(job.ImageFilePath) + ".a2d");
+            var outputFilePath = Path.Combine(job.OutputDirectory, Path.GetFileName(job.ImageFilePath) + Avizo2DConstants.FileExtension);
             Directory.CreateDirectory(job.OutputDirectory);
             var content =
                 (job.FeatureOptions & Avizo2DConstants.SingleInputFeatureOptions) != 0 ? GenerateA2DFileForSingleInput(avizo2DSettings, job, listenPort) :
@@ -196,7 +196,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing
             var isLocal = avizo2DSettings.Connectivity == ConnectionType.Local;
 
             // Check if measure is specified
-            if (string.IsNullOrWhiteSpace(job.MeasureName) || job.MeasureName.Equals("None"))
+            if (string.IsNullOrWhiteSpace(job.MeasureName) || job.MeasureName.Equals(Avizo2DConstants.NoneMeasureGroup))
             {
                 return string.Format(content20211SingleInputA2DTemplateWithoutMeasure,
                     correctedImageFilePath,
@@ -230,7 +230,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing
             var isLocal = avizo2DSettings.Connectivity == ConnectionType.Local;
 
             // Check if measure is specified
-            if (string.IsNullOrWhiteSpace(job.MeasureName) || job.MeasureName.Equals("None"))
+            if (string.IsNullOrWhiteSpace(job.MeasureName) || job.MeasureName.Equals(Avizo2DConstants.NoneMeasureGroup))
             {
                 return string.Format(content20211MultiInputA2DTemplateWithoutMeasure,
                     correctedImageFilePathList,

@@ -795,7 +795,7 @@ namespace Maps.Avizo2D.Plugin.Service
                 offsetY = row * (recipeTileLayer.TileVfw.ToFeiType() - (recipeTileLayer.TileVfw.ToFeiType() * recipeTileLayer.VerticalOverlap));
             }
 
-            var aoiMeasurement = await Task.Run(() => MeasureFileReader.LoadAOIsFrom(measureFilePath, ';',
+            var aoiMeasurement = await Task.Run(() => MeasureFileReader.LoadAOIsFrom(measureFilePath, Avizo2DConstants.SeparatorAnalysisFields,
                 recipeLayer.Width.ToFeiType(), recipeLayer.Height.ToFeiType(),
                 offsetX, offsetY,
                 pixelSize, defaultUnit), token)

@@ -5,6 +5,7 @@ using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Settings.Interfaces;
 using System;
 using System.ComponentModel;
+using System.Net;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Serialization;
 
@@ -177,14 +178,14 @@ namespace Maps.Avizo2D.Plugin.Settings
         [SuppressMessage("ReSharper", "VirtualMemberCallInConstructor", Justification = "Calling virtual method is required to ensure plugin's configuration initialization (including default values) is performed.")]
         public Avizo2DConnectionSettings(int listenAvizoPort, int listenMapsPort)
         {
-            if (listenAvizoPort < 0 || listenAvizoPort > 65535)
+            if (listenAvizoPort < IPEndPoint.MinPort || listenAvizoPort > IPEndPoint.MaxPort)
             {
-                throw new ArgumentOutOfRangeException(string.Format("Avizo2D listening port is not between {0} and {1}", 0, 65535));
+                throw new ArgumentOutOfRangeException(string.Format("Avizo2D listening port is not between {0} and {1}", IPEndPoint.MinPort, IPEndPoint.MaxPort));
             }
 
-            if (listenMapsPort < 0 || listenMapsPort > 65535)
+            if (listenMapsPort < IPEndPoint.MinPort || listenMapsPort > IPEndPoint.MaxPort)
             {
-                throw new ArgumentOutOfRangeException(string.Format("Maps listening port is not between {0} and {1}", 0, 65535));
+                throw new ArgumentOutOfRangeException(string.Format("Maps listening port is not between {0} and {1}", IPEndPoint.MinPort, IPEndPoint.MaxPort));
             }
 
             this.AvizoPort = listenAvizoPort;

@@ -25,7 +25,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
         private readonly IAvizo2DConfiguration avizo2DConfiguration;
         private readonly IAvizo2DConnectionService avizo2DConnectionService;
 
-        private string selectedMeasure = "None";
+        private string selectedMeasure = Avizo2DConstants.NoneMeasureGroup;
         private string recipeFilePath;
         private string measureListComboBoxTooltip;
         private string reloadMeasureListButtonTooltip;
@@ -219,7 +219,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             }
             else if (IsRecipeProcessingRunning)
             {
-                ReloadMeasureListButtonTooltip = "Cannot update the measure list during recipe processing";
+                ReloadMeasureListButtonTooltip = Avizo2DConstants.MeasureGroupTooltip.CannotReload;
                 return false;
             }
             else if (IsLoadingMeasures)

@@ -199,7 +199,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
                 if (measureList == null)
                 {
                     measureList = new System.Collections.Generic.List<string>();
-                    measureList.Add("None");
+                    measureList.Add(Avizo2DConstants.NoneMeasureGroup);
                 }
 
                 return measureList;
@@ -512,7 +512,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
                     ? string.Format(
                         "Tile set with resolution over {0} pixels cannot be processed by {1}.",
                         avizo2DConnectionService.Connection.InstanceSettings.MaxResolution,
-                        "Amira-Avizo2D")
+                        Avizo2DConstants.ProductName)
                     : "Cannot verify Amira-Avizo2D supported resolution for the selected tile set.",
                 () => ResolutionOk || !this.IsConfigurationValid);
 
@@ -529,7 +529,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
         /// </summary>
         private void Avizo2DInstanceSettings_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == "MeasuresList")
+            if (e.PropertyName == nameof(avizo2DConnectionService.Connection.InstanceSettings.MeasuresList))
             {
                 OnPropertyChanged(nameof(MeasureList));
                 OnPropertyChanged(nameof(IsConfigurationValid));
@@ -614,7 +614,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             {
                 if (IsRecipeProcessingRunning)
                 {
-                    ReloadMeasureListButtonTooltip = "Cannot update the measure list during recipe processing";
+                    ReloadMeasureListButtonTooltip = Avizo2DConstants.MeasureGroupTooltip.CannotReload;
                 }
                 else if (IsLoadingMeasures)
                 {
@@ -648,7 +648,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             }
             else if (selectedMeasure == null || MeasureList.All(m => m == null || !m.Equals(selectedMeasure, StringComparison.InvariantCultureIgnoreCase)))
             {
-                SelectedMeasure = MeasureList.FirstOrDefault(m => m.Equals("None"));
+                SelectedMeasure = MeasureList.FirstOrDefault(m => m.Equals(Avizo2DConstants.NoneMeasureGroup));
             }
             else
             {

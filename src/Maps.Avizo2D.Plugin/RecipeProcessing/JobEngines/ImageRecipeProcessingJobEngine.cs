@@ -83,7 +83,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.JobEngines
         protected override async Task<string> PerformRecipeProcessingAsync()
         {
             this.progressStep = 0;
-            this.progressRange = this.CurrentRecipeProcessingJob.VisualizeAOI ? 0.25 : (1.0 / 3.0);
+            this.progressRange = this.CurrentRecipeProcessingJob.VisualizeAOI ? 1 / nbStepsWithAOI : 1 / defaultNbSteps;
 
             var statusMessage = string.Empty;
             if (this.avizo2DConnectionService.Connection.HasFeatureOption(this.CurrentRecipeProcessingJob.FeatureOptions))

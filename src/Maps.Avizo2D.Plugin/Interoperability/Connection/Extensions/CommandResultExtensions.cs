@@ -11,7 +11,7 @@ namespace Maps.Avizo2D.Plugin.Interoperability.Connection.Extensions
             if (recipeMeasureListResult.Status == CommandStatus.Success)
             {
                 resultList = new List<string>(recipeMeasureListResult.ResultObject);
-                resultList.Insert(0, "None");
+                resultList.Insert(0, Avizo2DConstants.NoneMeasureGroup);
             }
             else
             {
@@ -25,7 +25,7 @@ namespace Maps.Avizo2D.Plugin.Interoperability.Connection.Extensions
         {
             return new List<string>
             {
-                "None",
+                Avizo2DConstants.NoneMeasureGroup,
                 "Area Fraction Analysis",
                 "Basic Analysis",
                 "Custom",
