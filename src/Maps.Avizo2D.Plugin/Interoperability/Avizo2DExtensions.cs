@@ -112,14 +112,14 @@ namespace Maps.Avizo2D.Plugin.Interoperability
 		{
 			try
 			{
-				var MatchCollectionOperatorsSign= regexOperator.Matches(signToParse);
+				var operatorMatches = regexOperator.Matches(signToParse);
 
-				if (MatchCollectionOperatorsSign.Count != 1 || !MatchCollectionOperatorsSign[0].Success)
+				if (operatorMatches.Count != 1 || !operatorMatches[0].Success)
 				{
 					throw new ArgumentException($"Parameter \"{signToParse}\" does not match with expected sign format.");
 				}
 
-				return MatchCollectionOperatorsSign[0].Value;
+				return operatorMatches[0].Value;
 			}
 			catch (Exception ex)
 			{

@@ -52,7 +52,7 @@ namespace Maps.Avizo2D.Plugin.Protocol
 			{
 				try
 				{
-					var port = network.StartListening(connection.ConnectionSettings.Connectivity == ConnectionType.NAT ? new TcpListener(IPAddress.Any, (connection.ConnectionSettings.MapsPort)) : null);
+					var port = network.StartListening(connection.ConnectionSettings.Connectivity == ConnectionType.NAT ? new TcpListener(IPAddress.Any, connection.ConnectionSettings.MapsPort) : null);
 					if (cancellationToken.IsCancellationRequested || closeTokenSource.IsCancellationRequested)
 					{
 						result.Status = CommandStatus.Abort;
@@ -204,7 +204,7 @@ namespace Maps.Avizo2D.Plugin.Protocol
 			{
 				try
 				{
-					var port = network.StartListening(connection.ConnectionSettings.Connectivity == ConnectionType.NAT ? new TcpListener(IPAddress.Any, (connection.ConnectionSettings.MapsPort)) : null);
+					var port = network.StartListening(connection.ConnectionSettings.Connectivity == ConnectionType.NAT ? new TcpListener(IPAddress.Any, connection.ConnectionSettings.MapsPort) : null);
 					if (cancellationToken.IsCancellationRequested)
 					{
 						result.Status = CommandStatus.Abort;

@@ -108,17 +108,17 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             int tilePixelWidth = 0;
             int tilePixelHeight = 0;
             
-            if (CurrentLayer is ITileLayer iTileLayer)
+            if (CurrentLayer is ITileLayer tileLayer)
             {
                 // compositeImages only supports a single tile
                 // tileLayer doesn't have a maximum resolution in the ipc settings returned from Avizo
-                tilePixelWidth = iTileLayer.TilePixelWidth;
-                tilePixelHeight = iTileLayer.TilePixelHeight;
+                tilePixelWidth = tileLayer.TilePixelWidth;
+                tilePixelHeight = tileLayer.TilePixelHeight;
             }
-            else if (CurrentLayer is IImageLayer iImageLayer)
+            else if (CurrentLayer is IImageLayer imageLayer)
             {
-                tilePixelWidth = iImageLayer.WidthInPixels;
-                tilePixelHeight = iImageLayer.HeightInPixels;
+                tilePixelWidth = imageLayer.WidthInPixels;
+                tilePixelHeight = imageLayer.HeightInPixels;
             }
 
             var layerSize = tilePixelWidth * (double) tilePixelHeight;

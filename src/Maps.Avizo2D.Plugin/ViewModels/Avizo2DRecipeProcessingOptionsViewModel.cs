@@ -260,13 +260,13 @@ namespace Maps.Avizo2D.Plugin.ViewModels
                 initialPath = System.Environment.GetFolderPath(Environment.SpecialFolder.MyComputer);
             }
 
-            Maps.Plugins.Interfaces.Services.DialogService.FilePromptResults retval = dialogService.PromptForOpenFile("Select recipe file path folder",
-                                                                                          initialPath,
-                                                                                          extensionFilter: "HXISP files (*.hxisp)|*.hxisp",
-                                                                                          defaultExtension: "hxisp");
-            if (retval.Result == Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result.OK)
+            Maps.Plugins.Interfaces.Services.DialogService.FilePromptResults filePromptResults = dialogService.PromptForOpenFile("Select recipe file path folder",
+                                                                                                     initialPath,
+                                                                                                     extensionFilter: "HXISP files (*.hxisp)|*.hxisp",
+                                                                                                     defaultExtension: "hxisp");
+            if (filePromptResults.Result == Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageDialog.Result.OK)
             {
-                RecipeFilePath = retval.SelectedFilename;
+                RecipeFilePath = filePromptResults.SelectedFilename;
             }
         }
 

@@ -248,7 +248,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             this.avizo2DConnectionService = avizo2DConnectionService;
             eventAggregator = MapsServices.GetService<IEventAggregator>();
             a2DConnectionSettings = avizo2DConnectionService.Connection.ConnectionSettings;
-            timeOut = ((ICommunicationParameters)a2DConnectionSettings).TimeOut;
+            timeOut = a2DConnectionSettings.TimeOut;
             isValidTimeOut = true;
             this.a2DRecipeProcessingService = a2DRecipeProcessingService;
             MapsSharedFolderLabel = "Shared project folder path from Maps PC:";
@@ -297,7 +297,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
                 a2DConnectionSettings.Connectivity = Connectivity;
                 a2DConnectionSettings.A2DHostname = A2dNatHostname;
 
-                ((ICommunicationParameters)a2DConnectionSettings).TimeOut = TimeOut;
+                a2DConnectionSettings.TimeOut = TimeOut;
 
                 IsDirty = false;
             }
@@ -332,7 +332,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             Connectivity = a2DConnectionSettings.Connectivity;
             IsAvizoEnabled = Connectivity != ConnectionType.None;
             base.ImportSettings();
-            timeOut = ((ICommunicationParameters)a2DConnectionSettings).TimeOut;
+            timeOut = a2DConnectionSettings.TimeOut;
             a2dNatHostname = a2DConnectionSettings.A2DHostname;
             OnPropertyChanged(nameof(TimeOut));
             OnPropertyChanged(nameof(Connectivity));

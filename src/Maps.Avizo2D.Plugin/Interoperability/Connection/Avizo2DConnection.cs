@@ -1,5 +1,4 @@
 using Maps.Avizo.Common.Locator;
-using Maps.Avizo2D.Plugin.Configuration.Interfaces;
 using Maps.Avizo2D.Plugin.Interoperability.Connection.Interfaces;
 using Maps.Avizo2D.Plugin.Settings.Interfaces;
 using Maps.Common.TcpConnection;
@@ -125,7 +124,7 @@ namespace Maps.Avizo2D.Plugin.Interoperability.Connection
 		/// <returns>A new tcp connection</returns>
 		public ITcpConnection CreateTcpConnection(CancellationToken cancellationToken)
 		{
-			currentTcpConnection = FactoryLocator.Current.GetService<ITcpConnectionFactory>().CreateTcpConnection(ConnectionSettings.AvizoHost, ConnectionSettings.AvizoPort, cancellationToken, TimeSpan.FromSeconds(((ICommunicationParameters)this.ConnectionSettings).TimeOut));
+			currentTcpConnection = FactoryLocator.Current.GetService<ITcpConnectionFactory>().CreateTcpConnection(ConnectionSettings.AvizoHost, ConnectionSettings.AvizoPort, cancellationToken, TimeSpan.FromSeconds(this.ConnectionSettings.TimeOut));
 			currentTcpConnection.StateChanged += CurrentTcpConnection_StateChanged;
 
 			State = currentTcpConnection.State;

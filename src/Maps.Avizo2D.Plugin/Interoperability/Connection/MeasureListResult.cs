@@ -39,8 +39,7 @@ namespace Maps.Avizo2D.Plugin.Interoperability.Connection
                           where m.Groups["measure"].Success
                           select m.Groups["measure"].Value;
 
-            var list = results.OrderBy(x => x).ToList();
-            ResultObject = list;
+            ResultObject = results.OrderBy(x => x).ToList();
             Status = CommandStatus.Success;
         }
     }

@@ -16,7 +16,6 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.JobEngines
     using Maps.Avizo2D.Plugin.Service.Interfaces;
     using Maps.Avizo2D.Plugin.RecipeProcessing.Events;
     using Maps.Avizo2D.Plugin.RecipeProcessing.Jobs;
-    using ILayerServicesManager = Maps.Plugins.Interfaces.Services.ILayersManagerService;
     using System.ServiceModel;
     using System.Threading.Tasks;
     using Maps.Plugins.Interfaces;
@@ -34,7 +33,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.JobEngines
         private const double nbStepsWithAOI = 4d;
         private const double defaultNbSteps = 3d;
 
-        private ILayerServicesManager layersManagerService => MapsServices.GetService<ILayerServicesManager>();
+        private ILayersManagerService layersManagerService => MapsServices.GetService<ILayersManagerService>();
         private IImageDataService imageDataService => MapsServices.GetService<IImageDataService>();
         private IDialogService dialogService => MapsServices.GetService<IDialogService>();
 

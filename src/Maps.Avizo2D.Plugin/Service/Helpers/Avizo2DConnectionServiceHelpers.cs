@@ -40,7 +40,7 @@ namespace Maps.Avizo2D.Plugin.Service.Helpers
 
             IsLoadingMeasures = true;
 
-            IList<string> ReloadDataAsync() =>
+            IList<string> ReloadData() =>
                 avizo2DConnectionService.
                     GetRecipeMeasureList(token).
                     ToMeasureListFormat();
@@ -48,7 +48,7 @@ namespace Maps.Avizo2D.Plugin.Service.Helpers
             try
             {
                 avizo2DConnectionService.Connection.InstanceSettings.MeasuresList =
-                    await Task.Run(ReloadDataAsync, token);
+                    await Task.Run(ReloadData, token);
             }
             catch (OperationCanceledException)
             {
