@@ -5,8 +5,8 @@ using Maps.Avizo2D.Plugin.Interoperability;
 using Maps.Avizo2D.Plugin.Settings.Interfaces;
 using System;
 using System.ComponentModel;
-using System.Net;
 using System.Diagnostics.CodeAnalysis;
+using System.Net;
 using System.Runtime.Serialization;
 
 namespace Maps.Avizo2D.Plugin.Settings
