@@ -40,6 +40,13 @@ namespace Maps.Avizo2D.Plugin.Tests
                 Assert.Contains("set pixelSize 0.5", script);
                 Assert.Equal(Path.Combine(job.OutputDirectory, "tile-1.tif.img1.tif"), RecipeProcessingHelper.GetImageResultPath(job.OutputDirectory, image));
                 Assert.Equal(3, File.ReadAllLines(Path.Combine(job.OutputDirectory, "tile-1.tif.img1.csv")).Length);
+
+                // The highest image number wins, and its colour image over its grayscale one
+                foreach (var name in new[] { "tile-1.tif.img9.tif", "tile-1.tif.img10.tif", "tile-1.tif.img10.color.tif", "tile-1.tif.img1.color.tif" })
+                {
+                    File.Copy(Path.Combine(job.OutputDirectory, "tile-1.tif.img1.tif"), Path.Combine(job.OutputDirectory, name));
+                }
+                Assert.Equal(Path.Combine(job.OutputDirectory, "tile-1.tif.img10.color.tif"), RecipeProcessingHelper.GetImageResultPath(job.OutputDirectory, image));
             }
         }
 
@@ -73,8 +80,9 @@ namespace Maps.Avizo2D.Plugin.Tests
                 var outside = Path.Combine(bench.FolderPath, "recipe.hxisp");
                 File.WriteAllText(outside, "recipe");
 
-                Assert.False(RecipeProcessingHelper.TryRunRecipeProcessing(SingleInputJob(bench, image, outside), CancellationToken.None, out _, out _));
-                Assert.Contains(bench.Host.Logging.Entries, e => e.Contains("The selected recipe is not in a shared folder that Amira-Avizo2D software can access."));
+                Assert.False(RecipeProcessingHelper.TryRunRecipeProcessing(SingleInputJob(bench, image, outside), CancellationToken.None, out var failure, out var failureType));
+                Assert.Contains("The selected recipe is not in a shared folder that Amira-Avizo2D software can access.", failure);
+                Assert.Equal(RecipeProcessingStatusType.CommunicationFail, failureType);
 
                 var notAnImage = Path.Combine(bench.SharedFolder, "in", "text.tif");
                 File.WriteAllText(notAnImage, "not an image");
@@ -116,7 +124,8 @@ namespace Maps.Avizo2D.Plugin.Tests
                 var layer = bench.Host.Layers.Add(new ImageLayer("Result", 100, 100, 1e-6, "Grey"));
                 var job = new ImageRecipeProcessingJob(bench.PluginService, bench.WriteRecipe(), bench.SharedFolder, layer.Guid,
                     Path.Combine(bench.SharedFolder, "image.tif"), 1, "Standard Shape Analysis", true, Avizo2DConstants.SingleInputFeatureOptions);
-                File.WriteAllLines(Path.Combine(bench.SharedFolder, "image.tif.img1.csv"), new[]
+                File.WriteAllText(Path.Combine(bench.SharedFolder, "image.tif.img9.csv"), "Label;Area");
+                File.WriteAllLines(Path.Combine(bench.SharedFolder, "image.tif.img10.csv"), new[]
                 {
                     "Label;Area;BoundingBoxXMin;BoundingBoxYMin;BoundingBoxXMax;BoundingBoxYMax",
                     "1;4;0;0;1;1", "2;100;10;10;19;19", "3;25;50;50;54;54"
@@ -131,6 +140,9 @@ namespace Maps.Avizo2D.Plugin.Tests
                 Assert.Equal(new[] { "Shape 2", "Shape 3" }, shapes.Select(s => s.DisplayName));
                 Assert.All(shapes, s => Assert.Equal(PluginGuidHolder.Guid, s.PluginGuid));
                 Assert.Equal(-40.0, shapes[0].Outline[0].X.GetValue(LinearUnit.Micrometers), 6);
+
+                Assert.False(bench.RecipeService.CreateMeasureLayersAsync(layer.Guid, job, null, LinearUnit.Micrometers, new CancellationToken(true)).Result.Item1);
+                Assert.StartsWith("Could not create measure layers", bench.RecipeService.CreateMeasureLayersAsync(Guid.NewGuid(), job, null, LinearUnit.Micrometers, CancellationToken.None).Result.Item2);
             }
         }
 
@@ -143,8 +155,12 @@ namespace Maps.Avizo2D.Plugin.Tests
                 bench.Host.Selection.CurrentLayer = bench.Host.Layers.Add(new ImageLayer("Image", 10, 10, 1e-6, "Grey"));
                 var dialog = new Avizo2DRecipeProcessingOptionsViewModel(bench.RecipeService, bench.Host.Selection, bench.PluginService, bench.Configuration);
 
+                var okChanges = 0;
+                dialog.OkCommand.CanExecuteChanged += (s, e) => okChanges++;
+                dialog.RecipeFilePath = bench.WriteRecipe();
                 Assert.Throws<ValidationException>(() => dialog.RecipeFilePath = Path.Combine(bench.SharedFolder, "missing.hxisp"));
                 Assert.False(dialog.OkCommand.CanExecute(null));
+                Assert.Equal(2, okChanges);
                 dialog.RecipeFilePath = bench.WriteRecipe();
                 dialog.SelectedMeasure = "Standard Shape Analysis";
                 dialog.VisualizeAOI = true;

@@ -49,6 +49,12 @@ namespace Maps.Avizo2D.Plugin.Tests
                 Assert.Equal(bench.Configuration.DefaultTimeoutConnection, stored.TimeOut);
                 Assert.Equal(Avizo2DFeatureOptions.None, FactoryLocator.Current.GetService<IAvizo2DConnectionService>().Connection.InstanceSettings.FeatureOptions);
             }
+
+            using (var bench = new TestBench())
+            {
+                bench.Configuration.DefaultMapsPort = 70000;
+                Assert.Equal("listenMapsPort", Assert.Throws<ArgumentOutOfRangeException>(() => bench.StartPlugin(storeSettings: false)).ParamName);
+            }
         }
 
         [Fact]
@@ -77,6 +83,23 @@ namespace Maps.Avizo2D.Plugin.Tests
 
                 settings.AvizoHost = "avizo-pc";
                 Assert.Equal("avizo-pc", bench.Host.Configuration.GetSettings<Avizo2DConnectionSettings>(PluginGuidHolder.Guid).AvizoHost);
+            }
+        }
+
+        [Fact]
+        public void DisposedPluginNoLongerFollowsTheHostsJobs()
+        {
+            using (var bench = new TestBench())
+            {
+                var plugin = bench.StartPlugin();
+                var changes = 0;
+                bench.RecipeService.JobStateChanged += (s, e) => changes++;
+                bench.Host.AcquisitionJobs.Start(new TilesetRecipeProcessingJob(bench.PluginService, bench.WriteRecipe(), "None", false, Guid.NewGuid(), 1, Avizo2DConstants.SingleInputFeatureOptions));
+
+                plugin.Dispose();
+                bench.Host.AcquisitionJobs.Complete();
+
+                Assert.Equal(1, changes);
             }
         }
 

@@ -164,6 +164,13 @@ namespace Maps.Avizo2D.Plugin.Tests
                 service.LockRecipeLayer(acquired, false);
                 service.UnlockRecipeLayer(acquired);
                 Assert.True(bench.Host.LayerLocks[acquired].IsLocked);
+
+                // A cancelled wait ends though the layer stays locked
+                var cancel = new CancellationTokenSource();
+                waiting = service.WaitRecipeProcessingEndingAsync(acquired, cancel.Token);
+                Assert.False(waiting.Wait(200));
+                cancel.Cancel();
+                Assert.True(waiting.Wait(TimeSpan.FromSeconds(5)));
             }
         }
 
@@ -229,6 +236,25 @@ namespace Maps.Avizo2D.Plugin.Tests
         }
 
         [Fact]
+        public void AFailingAcquisitionTileUnlocksTheResultLayer()
+        {
+            using (var bench = new TestBench())
+            {
+                bench.StartPlugin();
+                var source = bench.Host.Layers.Add(new TileLayer("Source", microscope, 1, 1, 10, 10, 1e-6, "Grey"));
+                var result = bench.Host.Layers.Add(new TileLayer("Result", Avizo2DConstants.ResultLayerPluginGuid, 1, 1, 10, 10, 1e-6));
+                var parameters = new TileLayerDataCache<Avizo2DLayerParameters>(PluginGuidHolder.Guid, bench.Host).GetOrCreateParameters(source);
+                parameters.RecipeFilePath = Path.Combine(bench.FolderPath, "recipe.hxisp");
+                parameters.ResultLayerGuid = result.Guid;
+                File.WriteAllText(parameters.RecipeFilePath, "recipe");
+
+                bench.Host.AcquisitionJobs.Start(new AcquisitionJob(source.Guid));
+                bench.Host.ImageData.RaiseTileAcquired(source.Guid, 0, 0, 0, bench.WriteImage("tile.tif", 10, 10));
+                Assert.True(SpinWait.SpinUntil(() => !bench.Host.LayerLocks[result.Guid].IsLocked, TimeSpan.FromSeconds(20)));
+            }
+        }
+
+        [Fact]
         public void EditPanelRulesOnRecipeAndResolution()
         {
             using (var bench = new TestBench(new Avizo2DOptions { MaxResolution = 150 }))
@@ -245,6 +271,8 @@ namespace Maps.Avizo2D.Plugin.Tests
                 panel.RecipeFilePath = Path.Combine(bench.FolderPath, "recipe.hxisp");
                 File.WriteAllText(panel.RecipeFilePath, "recipe");
                 Assert.Equal("The specified path must be defined from shared folder. See Amira-Avizo2D settings.", panel[nameof(panel.RecipeFilePath)]);
+                panel.RecipeFilePath = bench.WriteRecipe("RECIPE.HXISP");
+                Assert.Null(panel[nameof(panel.RecipeFilePath)]);
                 panel.RecipeFilePath = bench.WriteRecipe();
                 Assert.Null(panel[nameof(panel.RecipeFilePath)]);
 

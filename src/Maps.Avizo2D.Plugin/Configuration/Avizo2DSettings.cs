@@ -84,7 +84,7 @@ namespace Maps.Avizo2D.Plugin.Configuration
 
         public Avizo2DSettings(int listenPort)
         {
-            if (listenPort < IPEndPoint.MinPort || listenPort > IPEndPoint.MaxPort) { throw new ArgumentOutOfRangeException(string.Format("Avizo2D listening port is not between {0} and {1}", IPEndPoint.MinPort, IPEndPoint.MaxPort)); }
+            if (listenPort < IPEndPoint.MinPort || listenPort > IPEndPoint.MaxPort) { throw new ArgumentOutOfRangeException(nameof(listenPort), string.Format("Avizo2D listening port is not between {0} and {1}", IPEndPoint.MinPort, IPEndPoint.MaxPort)); }
             AvizoPort = listenPort;
             AvizoHost = "127.0.0.1";
             MapsHost = "127.0.0.1";

@@ -71,7 +71,7 @@ namespace Maps.Avizo2D.Plugin.Configuration
             if (listenAvizoPort < IPEndPoint.MinPort ||
                 listenAvizoPort > IPEndPoint.MaxPort)
             {
-                throw new ArgumentOutOfRangeException(string.Format("Avizo2D listening port is not between {0} and {1}",
+                throw new ArgumentOutOfRangeException(nameof(listenAvizoPort), string.Format("Avizo2D listening port is not between {0} and {1}",
                                                                     IPEndPoint.MinPort,
                                                                     IPEndPoint.MaxPort));
             }
@@ -79,7 +79,7 @@ namespace Maps.Avizo2D.Plugin.Configuration
             if (listenMapsPort < IPEndPoint.MinPort ||
                 listenMapsPort > IPEndPoint.MaxPort)
             {
-                throw new ArgumentOutOfRangeException(string.Format("Maps listening port is not between {0} and {1}",
+                throw new ArgumentOutOfRangeException(nameof(listenMapsPort), string.Format("Maps listening port is not between {0} and {1}",
                                                                     IPEndPoint.MinPort,
                                                                     IPEndPoint.MaxPort));
             }

@@ -22,7 +22,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing
     {
         #region Constants
 
-        private const string imgNumberRegex = ".*?img([0-9]+).*?\\.tif";
+        private const string imgNumberRegex = "img([0-9]+)(\\.color)?\\.tif$";
         private const string colorFilesRegex = ".*?img[0-9]+\\.color\\.tif";
         private const string grayscaleFilesRegex = ".*?img[0-9]+\\.tif";
         private const string cannotBePerformedMessage = "Recipe processing cannot be performed.";
@@ -79,7 +79,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing
         {
             IOrderedEnumerable<string> sameFileNames = Directory.GetFiles(outputDirectory,
                     $"{ConvertToSupportedFileName(inputImageFilePath)}.img*.tif").
-                OrderByDescending(s => s);
+                OrderByDescending(s => int.TryParse(Regex.Match(s, imgNumberRegex, RegexOptions.IgnoreCase).Groups[1].Value, out var number) ? number : -1);
 
             var maxNumber =
                 Regex.Match(sameFileNames.FirstOrDefault() ?? string.Empty, imgNumberRegex,
@@ -90,7 +90,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing
 
             var combinedColoredFilePath = sameFileNames
                 .Where(s => Regex.IsMatch(s, colorFilesRegex, RegexOptions.IgnoreCase))
-                .SingleOrDefault(s => s.Contains("img" + maxNumber));
+                .SingleOrDefault(s => s.EndsWith("img" + maxNumber + ".color.tif", StringComparison.OrdinalIgnoreCase));
 
             return string.IsNullOrWhiteSpace(combinedColoredFilePath) ?
                 sameFileNames.FirstOrDefault(s => Regex.IsMatch(s, grayscaleFilesRegex, RegexOptions.IgnoreCase)) :
@@ -141,6 +141,11 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing
                 {
                     VerifyAndManageRecipeResult(job, out statusMessage, out statusType);
                     isSucceeded = true;
+                }
+                else
+                {
+                    statusType = RecipeProcessingStatusType.CommunicationFail;
+                    statusMessage = commandResult.ErrorMessage ?? cannotBePerformedMessage;
                 }
             }
             catch (Exception e)

@@ -219,6 +219,7 @@ namespace Maps.Avizo2D.Plugin.Service
         private void OnJobFinished(object sender, JobEventArgs e)
         {
             this.imageDataService.TileAcquisitionAcquired -= this.jobEventHandler;
+            this.jobDirector.JobCompleted -= this.OnJobFinished;
             this.jobDirector.JobStopped -= this.OnJobFinished;
         }
 
@@ -299,6 +300,13 @@ namespace Maps.Avizo2D.Plugin.Service
                 {
                     this.segmentationWorker.Stop();
                     this.segmentationWorker.Dispose();
+                }
+
+                if (disposing)
+                {
+                    this.applicationService.CurrentProjectChanging -= this.ApplicationService_CurrentProjectChanging;
+                    this.applicationService.CurrentProjectChanged -= this.ApplicationService_CurrentProjectChanged;
+                    this.jobDirector.JobStarted -= this.OnJobStarted;
                 }
 
                 this.disposedValue = true;

@@ -201,7 +201,7 @@ namespace Maps.Avizo2D.Plugin.Service
             }
             else
             {
-                return new Tuple<bool, string>(false, $"Could not create measure layers for layer type {resultLayer.GetType()}.");
+                return new Tuple<bool, string>(false, $"Could not create measure layers for layer type {resultLayer?.GetType()}.");
             }
 
             string sourceMeasureFile = null;
@@ -213,7 +213,7 @@ namespace Maps.Avizo2D.Plugin.Service
             else
             {
                 var foundFile = Directory.GetFiles(recipeJob.OutputDirectory, RecipeProcessingHelper.ConvertToSupportedFileName(recipeJob.ImageFilePath) + ".img*.csv");
-                sourceMeasureFile = foundFile.OrderByDescending(x => x).FirstOrDefault();
+                sourceMeasureFile = foundFile.OrderByDescending(x => x.Length).ThenByDescending(x => x).FirstOrDefault();
             }
 
             if (!string.IsNullOrWhiteSpace(sourceMeasureFile) && File.Exists(sourceMeasureFile))
@@ -275,9 +275,16 @@ namespace Maps.Avizo2D.Plugin.Service
         {
             await Task.Run(() =>
             {
-                if (layerEventMap.ContainsKey(layerResultGuid))
+                if (layerEventMap.TryGetValue(layerResultGuid, out var layerEvent))
                 {
-                    layerEventMap[layerResultGuid].WaitOne();
+                    try
+                    {
+                        WaitHandle.WaitAny(new[] { layerEvent, token.WaitHandle });
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // The layer was unlocked meanwhile
+                    }
                 }
             }, token);
         }
@@ -433,6 +440,7 @@ namespace Maps.Avizo2D.Plugin.Service
         {
             if (!e.InitialJob.CancelToken.IsCancellationRequested)
             {
+                UpdateUnlockRecipeLayer(e.InitialJob.LayerGuid);
                 UnlockRecipeLayer(e.InitialJob.LayerGuid);
                 recipeProcessingJobWorker.DequeueJobs(e.InitialJob.LayerGuid);
                 dispatcherService.BeginInvoke(() =>
@@ -441,7 +449,8 @@ namespace Maps.Avizo2D.Plugin.Service
                     dialogService.ShowMessage("Error during recipe processing with Amira-Avizo2D", exceptionMessages, ButtonPreset.OK, DialogIcon.Error);
                 });
 
-                JobFinished(e.InitialJob.LayerGuid, layersManagerService.FindLayer(e.InitialJob.LayerGuid) as ITileLayer);
+                var resultLayer = layersManagerService.FindLayer(e.InitialJob.LayerGuid) as ITileLayer;
+                JobFinished(e.InitialJob.LayerGuid, layersManagerService.FindLayer(resultLayer?.RegistrationOverrideLayer ?? Guid.Empty) as ITileLayer ?? resultLayer);
             }
         }
 
@@ -504,7 +513,7 @@ namespace Maps.Avizo2D.Plugin.Service
 
         private void OnJobStarted(object sender, JobEventArgs jobEventArgs)
         {
-            var layerGuid = Guid.Empty;
+            Avizo2DLayerParameters avizo2DLayerParameters = null;
             try
             {
                 if (jobEventArgs.Job is ITileLayerJob tileJob && tileJob is IAcquisitionJob)
@@ -512,7 +521,7 @@ namespace Maps.Avizo2D.Plugin.Service
                     var layer = layersManagerService.FindLayer(tileJob.TileLayerGuid);
                     if (layer is ITileLayer tileLayer)
                     {
-                        var avizo2DLayerParameters = layerDataCache.GetParameters(layer);
+                        avizo2DLayerParameters = layerDataCache.GetParameters(layer);
                         if (avizo2DLayerParameters != null && !string.IsNullOrWhiteSpace(avizo2DLayerParameters.RecipeFilePath))
                         {
                             if (a2dConnectionService.Connection.HasFeatureOption(Avizo2DFeatureOptions.RecipeProcessingAcquisition_SingleInput))
@@ -530,6 +539,8 @@ namespace Maps.Avizo2D.Plugin.Service
             catch (Exception ex)
             {
                 Log.Error("An error occurred while processing the job with the Avizo2D plugin.", ex);
+                var layerGuid = avizo2DLayerParameters?.ResultLayerGuid ?? Guid.Empty;
+                UpdateUnlockRecipeLayer(layerGuid);
                 UnlockRecipeLayer(layerGuid);
             }
         }
@@ -801,7 +812,7 @@ namespace Maps.Avizo2D.Plugin.Service
                 pixelSize, defaultUnit), token)
                                         .ContinueWith(t =>
                                         {
-                                            return t.IsFaulted ? HandleTaskException(t.Exception) : t.Result;
+                                            return t.IsFaulted ? HandleTaskException(t.Exception) : t.IsCanceled ? null : t.Result;
                                         });
 
             IList<AvizoAreaOfInterest> HandleTaskException(Exception exception)
@@ -885,6 +896,13 @@ namespace Maps.Avizo2D.Plugin.Service
                         recipeProcessingJobWorker.Stop();
                         recipeProcessingJobWorker.Dispose();
                     }
+
+                    applicationService.CurrentProjectChanging -= ApplicationService_CurrentProjectChanging;
+                    applicationService.CurrentProjectChanged -= ApplicationService_CurrentProjectChanged;
+                    jobDirector.JobStarted -= OnJobStarted;
+                    jobDirector.JobStarted -= JobDirector_StateChanged;
+                    jobDirector.JobCompleted -= JobDirector_StateChanged;
+                    jobDirector.JobStopped -= JobDirector_StateChanged;
                 }
                 disposedValue = true;
             }

@@ -180,12 +180,12 @@ namespace Maps.Avizo2D.Plugin.Settings
         {
             if (listenAvizoPort < IPEndPoint.MinPort || listenAvizoPort > IPEndPoint.MaxPort)
             {
-                throw new ArgumentOutOfRangeException(string.Format("Avizo2D listening port is not between {0} and {1}", IPEndPoint.MinPort, IPEndPoint.MaxPort));
+                throw new ArgumentOutOfRangeException(nameof(listenAvizoPort), string.Format("Avizo2D listening port is not between {0} and {1}", IPEndPoint.MinPort, IPEndPoint.MaxPort));
             }
 
             if (listenMapsPort < IPEndPoint.MinPort || listenMapsPort > IPEndPoint.MaxPort)
             {
-                throw new ArgumentOutOfRangeException(string.Format("Maps listening port is not between {0} and {1}", IPEndPoint.MinPort, IPEndPoint.MaxPort));
+                throw new ArgumentOutOfRangeException(nameof(listenMapsPort), string.Format("Maps listening port is not between {0} and {1}", IPEndPoint.MinPort, IPEndPoint.MaxPort));
             }
 
             this.AvizoPort = listenAvizoPort;

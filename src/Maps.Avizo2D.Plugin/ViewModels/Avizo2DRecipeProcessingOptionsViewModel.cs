@@ -114,11 +114,11 @@ namespace Maps.Avizo2D.Plugin.ViewModels
                 {
                     recipeFilePath = value;
                     recipeFileExists = File.Exists(value);
+                    OnPropertyChanged(nameof(RecipeFilePath));
                     if (!recipeFileExists)
                     {
                         throw new ValidationException("Recipe file not found.");
                     }
-                    OnPropertyChanged(nameof(RecipeFilePath));
                 }
             }
         }

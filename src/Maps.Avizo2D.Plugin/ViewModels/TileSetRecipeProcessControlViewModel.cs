@@ -488,7 +488,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
             Rules.Add(
                 nameof(RecipeFilePath),
                 () => "The specified path must be a HXISP file.",
-                () => string.IsNullOrEmpty(RecipeFilePath) || pathWrapper.GetExtension(RecipeFilePath).Equals(".hxisp"));
+                () => string.IsNullOrEmpty(RecipeFilePath) || pathWrapper.GetExtension(RecipeFilePath).Equals(".hxisp", StringComparison.OrdinalIgnoreCase));
 
             Rules.Add(
                 nameof(RecipeFilePath),

@@ -204,7 +204,7 @@ namespace Maps.Avizo2D.Plugin.ViewModels
         private bool RecipeFilePathIsHxisp()
         {
             return string.IsNullOrEmpty(RecipeFilePath) ||
-                Path.GetExtension(RecipeFilePath).Equals(".hxisp");
+                Path.GetExtension(RecipeFilePath).Equals(".hxisp", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

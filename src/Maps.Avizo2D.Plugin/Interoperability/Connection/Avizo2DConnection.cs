@@ -182,7 +182,7 @@ namespace Maps.Avizo2D.Plugin.Interoperability.Connection
 					this.OnConfigurationValidChanged();
 					break;
 
-				case nameof(instanceSettings):
+				case nameof(InstanceSettings):
 					this.OnInstanceSettingsChanged();
 					break;
 

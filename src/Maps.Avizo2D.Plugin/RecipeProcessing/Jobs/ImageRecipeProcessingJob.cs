@@ -149,6 +149,7 @@ namespace Maps.Avizo2D.Plugin.RecipeProcessing.Jobs
         public void Initialize(IAvizo2DConnectionService a2dConnectionService)
         {
             this.a2dConnectionService = a2dConnectionService;
+            this.a2dConnectionService.CurrentStateChanged -= A2dConnectionService_CurrentStateChanged;
             this.a2dConnectionService.CurrentStateChanged += A2dConnectionService_CurrentStateChanged;
             this.UpdateMessages(a2dConnectionService.CurrentState, a2dConnectionService.Connection.State);
         }
